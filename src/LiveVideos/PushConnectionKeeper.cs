@@ -1,0 +1,182 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Alsaren.IUS.Common.Log;
+using Alsaren.IUS.Common.Network;
+using Alsaren.IUS.Common.Network.Leaf;
+using Alsaren.IUS.Common.Network.Tcp;
+using Alsaren.IUS.Common.Network.Transfer;
+using Alsaren.vCloud.Protocol.Messages.Client;
+using Alsaren.vCloud.Protocol.Messages.Live;
+
+namespace Alsaren.vCloud.Common.Terminal.LiveVideos
+{
+    /// <summary>
+    /// Polls the push service with a heartbeat and raises Offlined when a check fails while the
+    /// connected leaf is also offline. Each check runs on its own task and schedules the next one,
+    /// so only one chain of checks should be running at a time.
+    /// </summary>
+    class PushConnectionKeeper
+    {
+        /// <summary>
+        /// Push服务链接间隔
+        /// </summary>
+        private readonly int _chechInterminal=4;
+        /// <summary>
+        /// Stop sets this event so a pending wait ends at once. Nothing resets it, so after a Stop
+        /// every later wait returns immediately.
+        /// </summary>
+        private readonly ManualResetEvent _waitEvent=new ManualResetEvent(false);
+        private ClientLeaf _clientLeaf;
+        /// <summary>
+        /// Written by Stop and by the timeout path, and read from pool threads, so it is volatile.
+        /// </summary>
+        private volatile bool _stopped;
+        private ClientLeaf _connectedLeaf;
+        private string _liveServiceUrl;
+        private readonly string _terminalId;
+        /// <summary>
+        /// 连接响应超时
+        /// </summary>
+        private bool _isConnectionTimeout;
+
+        public event EventHandler Offlined;
+
+        /// <summary>
+        /// The liveServiceUrl must be "host:port". With no colon, arr[1] throws, and a port that is
+        /// not a number makes Convert throw.
+        /// </summary>
+        public PushConnectionKeeper(string terminalId,string liveServiceUrl,ClientLeaf connectedLeaf)
+        {
+            _liveServiceUrl = liveServiceUrl;
+            _connectedLeaf = connectedLeaf;
+            var arr = liveServiceUrl.Split(':');
+            var ip = arr[0];
+            var port = Convert.ToInt32(arr[1]);
+            var tcpCreator = new TcpCreator(ip,port);
+            // The leaf may come up offline. That is only logged here, and the first failed
+            // heartbeat handles it.
+            _clientLeaf=new ClientLeaf(new LeafIdContext(),LeafMode.Client,tcpCreator, "Terminal.PushConnection:");
+            if (!_clientLeaf.Online)
+            {
+                Logger.WriteLineError("Push connectionKeeper  create leaf offline url:"+_liveServiceUrl);
+            }
+            _terminalId = terminalId;
+        }
+
+
+       
+
+        /// <summary>
+        /// Each call starts a new chain of checks. Calling it twice without a Stop runs two chains
+        /// side by side.
+        /// </summary>
+        public void Start()
+        {
+            _stopped = false;
+            Logger.WriteLineInfo("Push connection keeper is started url:"+_liveServiceUrl);
+            Task.Run((Action) DoCheck);
+        }
+
+        /// <summary>
+        /// The leaf is nulled, so any check still running sees a null response from the ?. Send
+        /// call and skips its Send.
+        /// </summary>
+        public void Stop()
+        {
+            _stopped = true;
+            _waitEvent.Set();
+            Logger.WriteLineInfo("Push connection keeper is stopped  url:" + _liveServiceUrl);
+            if(_clientLeaf!=null)
+            {
+                _clientLeaf.Close();
+                _clientLeaf = null;
+            }
+        }
+
+        /// <summary>
+        /// A timeout gets one retry at once, with no wait. A second timeout in a row stops the
+        /// keeper without raising Offlined.
+        /// </summary>
+        private void ExecuteDoCheck()
+        {
+            if (_stopped) return;
+            var hasExcepiton = false;
+            try
+            {
+                using (var message = new LiveHeartRateRequest())
+                {
+                    message.RoomId = _terminalId;
+                    message.SubscriberId = _terminalId;
+                    // The heartbeat waits up to 5000 ms. A null reply, or any result other than
+                    // OK, counts as a failure.
+                    var responseMsg = _clientLeaf?.Send(message, 5000);
+                    if (responseMsg == null)
+                        hasExcepiton = true;
+                    else if (responseMsg.Convert() != (ResultMessage) CCR.OK)
+                        hasExcepiton = true;
+                    else
+                        hasExcepiton = false;
+                }
+            }
+            catch (ConnectionTimeoutException ex)
+            {
+                if (_isConnectionTimeout)
+                {
+                    Logger.WriteLineError($"Push ConnectionKeeper error,Exception  Timeout Connection 2 ,retry timeout , to stop keeper， url：{_liveServiceUrl},ex:{ex}");
+                    _stopped = true;
+                }
+                else
+                {
+                    hasExcepiton = true;
+                    _isConnectionTimeout = true;
+                    Logger.WriteLineError($"Push ConnectionKeeper error,Exception  Timeout Connection 1,retry to send connection  url：{_liveServiceUrl},ex:{ex}");
+                    // The retry starts a new task and returns straight away, so the reset of
+                    // _isConnectionTimeout below is skipped and the next timeout can see the flag.
+                    DoCheck();
+                    return;
+                }
+            }
+            catch (Exception exception)
+            {
+                hasExcepiton = true;
+                Logger.WriteLineError($"Push ConnectionKeeper error,ConnectedLeaf " +
+                                      $"Online:{_connectedLeaf.Online}， url：{_liveServiceUrl}, {exception}");
+            }
+
+            // Any check that does not hit the first timeout clears the flag, so only two timeouts
+            // back to back stop the keeper.
+            _isConnectionTimeout = false;
+
+            if (!_stopped)
+            {
+                // Offline is reported only when the heartbeat failed and the main connected leaf
+                // is down too. A heartbeat failure on its own only leads to another check.
+                if (hasExcepiton && !_connectedLeaf.Online)
+                {
+                    if(_clientLeaf!=null&&_clientLeaf.Online)
+                    {
+                        _clientLeaf.Close();
+                    }
+                    OnOfflined();
+                }
+                // At most 4 seconds between checks. Stop cuts the wait short.
+                _waitEvent.WaitOne(TimeSpan.FromSeconds(_chechInterminal));
+                if (!_stopped)
+                {
+                    DoCheck();
+                }
+            }
+        }
+
+        private void DoCheck()
+        {
+            Task.Run((Action) ExecuteDoCheck);
+        }
+
+        private void OnOfflined()
+        {
+            Offlined?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
