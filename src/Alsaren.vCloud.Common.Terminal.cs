@@ -10,7 +10,6 @@ using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Tcp;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Infrastructures.Crosses;
 using Alsaren.vCloud.Protocol.Initializers;
 using Alsaren.vCloud.Protocol.Messages.Live;
 using Alsaren.vCloud.Protocol.Messages.Login;
@@ -19,8 +18,6 @@ using Alsaren.vCloud.Protocol.Messages.Upgrade;
 using Alsaren.vCloud.Push.Configuration;
 using Alsaren.vCloud.Common.Terminal.LiveVideos;
 using Alsaren.vCloud.Common.Terminal.Upgraders;
-using Alsaren.vCloud.Common.Terminal.Terminals;
-using Alsaren.vCloud.Common.Terminal.Connectors;
 using Alsaren.vCloud.ObjectStorage.Authorization;
 
 namespace Alsaren.vCloud.Common.Terminal

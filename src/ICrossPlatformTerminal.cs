@@ -1,7 +1,6 @@
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.vCloud.Common.Storage;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Infrastructures.DTO;
 using Alsaren.vCloud.Protocol.Messages.Terminal;
 using Alsaren.vCloud.Common.Terminal.AfterSaleses;
 using Alsaren.vCloud.Common.Terminal.Test;

@@ -11,7 +11,6 @@ using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.IUS.Common.Utilities;
 using Alsaren.vCloud.Common.Storage;
 using Alsaren.vCloud.ObjectStorage.Authorization;
-using Alsaren.vCloud.ObjectStorage.Solid;
 using Alsaren.vCloud.ObjectStorage.UFile;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client.Storage;

@@ -18,9 +18,7 @@ using Alsaren.vCloud.Common.Terminal.Teaching;
 using Alsaren.vCloud.Common.Terminal.Upgraders;
 using Alsaren.vCloud.Comon.Terminal.WorkOrders;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Messages;
 using Alsaren.vCloud.Protocol.Messages.Client;
-using Alsaren.vCloud.Protocol.Messages.Client.AssignTermianl;
 using Alsaren.vCloud.Protocol.Messages.Client.AssignTerminal;
 using Alsaren.vCloud.Protocol.Messages.Client.Live;
 using Alsaren.vCloud.Protocol.Messages.Client.Share;
@@ -480,14 +478,14 @@ namespace Alsaren.vCloud.Common.Terminal
                 //Upgrade
                 if (_features.ContainsKey(TerminalFeatureType.Upgrade))
                 {
-                    var upgrade = new Upgraders(_leaf);
+                    var upgrade = new Upgraders.Upgraders(_leaf);
                     _features[TerminalFeatureType.Upgrade] = upgrade;
                 }
 
                 //Teaching
                 if (_features.ContainsKey(TerminalFeatureType.Teaching))
                 {
-                    var teaching = new Teaching(_id, _leaf);
+                    var teaching = new Teaching.Teaching(_id, _leaf);
                     _features[TerminalFeatureType.Teaching] = teaching;
                 }
 
@@ -713,7 +711,7 @@ namespace Alsaren.vCloud.Common.Terminal
 
         /// <summary>
         /// Remembers the organization and model for later automatic registration. Any non-OK reply
-        /// is reported as TerminalExisted, and exceptions are reported as Error.
+        /// is reported as Failed, and exceptions are reported as Error.
         /// </summary>
         public RegisterType BoxRegister(string name, string password, string organization, string terminalMode)
         {
@@ -730,7 +728,7 @@ namespace Alsaren.vCloud.Common.Terminal
                     req.OrganizationName = _organizationName;
                     req.IsLive = true;
 
-                    return ResultMessage.Convert(_leaf.Send(req)) == CCR.OK ? RegisterType.Success : RegisterType.TerminalExisted;
+                    return ResultMessage.Convert(_leaf.Send(req)) == CCR.OK ? RegisterType.Success : RegisterType.Failed;
                 }
             }
             catch (Exception ex)
@@ -874,7 +872,7 @@ namespace Alsaren.vCloud.Common.Terminal
                                     deviceLogMessages.Add(new DeviceLogMessage()
                                     {
                                         DeviceLogId = IdHelper.Generate<string>(),
-                                        DeviceLogType = DeviceLogType.StartExam,
+                                        DeviceLogType = DeviceLogType.ExamStarted,
                                         DeviceLogTime = examLog.StartTime.Value,
                                         PatientId = examLog.PatientId,
                                         ExamId = examLog.ExamId,
@@ -887,7 +885,7 @@ namespace Alsaren.vCloud.Common.Terminal
                                     deviceLogMessages.Add(new DeviceLogMessage()
                                     {
                                         DeviceLogId = IdHelper.Generate<string>(),
-                                        DeviceLogType = DeviceLogType.EndExam,
+                                        DeviceLogType = DeviceLogType.ExamEnd,
                                         DeviceLogTime = examLog.EndTime.Value,
                                         PatientId = examLog.PatientId,
                                         ExamId = examLog.ExamId,

@@ -4,12 +4,8 @@ using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.IUS.Common.Utilities;
 using Alsaren.vCloud.Common.Storage;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client.Push;
-using Alsaren.vCloud.Common.Terminal.Util;
 using Alsaren.vCloud.Common.Utilities;
 using Alsaren.vCloud.ObjectStorage.Authorization;
-using Alsaren.vCloud.Protocol.Messages;
 using Alsaren.vCloud.Protocol.Messages.Client;
 using Alsaren.vCloud.Protocol.Messages.Client.Live;
 using Alsaren.vCloud.Protocol.Messages.Live;
@@ -93,7 +89,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             _terminalId = terminalId;
             _terminalName = terminalName;
             _leaf = leaf;
-            _liveProtocol = LiveProtocol.Rtc;
+            _liveProtocol = LiveProtocol.RTC;
             LiveClient = new LiveClient(_leaf, liveVideoInfo);
             _leaf.MessageArrived += OnMessageArrived;
         }
@@ -134,7 +130,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                         if (LiveClient != null)
                         {
                             // The push status is set to Stop before the client is stopped.
-                            LiveClient.SetPushStatus(LivePushStatus.Stop);
+                            LiveClient.SetPushStatus(LivePushStatus.Stopped);
                             LiveClient.Stop();
                         }
                         Logger.WriteLineInfo("Handle CloseLiveNotification end");
@@ -340,7 +336,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     config.ShowPreviewImage = false;
                     config.IsMute = true;
                     LiveClient?.Stop();
-                    LiveClient?.SetPushStatus(LivePushStatus.Stop);
+                    LiveClient?.SetPushStatus(LivePushStatus.Stopped);
                 }
 
                 // Without camera live, audio is always muted, whatever the caller passed.
@@ -477,7 +473,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             }
         }
 
-        public bool GetIsLiveRtcProtocol() => _liveProtocol == LiveProtocol.Rtc;
+        public bool GetIsLiveRtcProtocol() => _liveProtocol == LiveProtocol.RTC;
 
         /// <summary>
         /// Returns false when there is no client.
@@ -494,7 +490,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
 
         private void InvokeLiveProtocolChanged(LiveProtocol liveProtocol)
         {
-            LiveProtocolChanged?.Invoke(this, liveProtocol == LiveProtocol.Rtc);
+            LiveProtocolChanged?.Invoke(this, liveProtocol == LiveProtocol.RTC);
         }
 
         private void OnLiveProtocolChanged(object sender, LiveProtocol liveProtocol)

@@ -1,21 +1,14 @@
-using Alsaren.vCloud.Common.Extensions;
-using Alsaren.vCloud.Common.Terminal.ObjectStorage;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Client;
 using Alsaren.vCloud.Protocol.Messages.Client.Live;
 using Alsaren.vCloud.Protocol.Messages.Rtc;
 using System;
-using Alsaren.IUS.Common.Extensions;
 using Alsaren.IUS.Common.Log;
 using Alsaren.IUS.Common.Utilities;
 using Alsaren.vCloud.Common.Storage;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client.Push;
-using Alsaren.vCloud.Common.Terminal.Util;
 using Alsaren.vCloud.ObjectStorage.Authorization;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client;
 using Alsaren.vCloud.Common.Utilities;
 using Alsaren.vCloud.Push.Configuration;
-using Alsaren.vCloud.Push;
 
 namespace Alsaren.vCloud.Common.Terminal.LiveVideos
 {

@@ -2,9 +2,6 @@ using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Terminal;
 using Alsaren.vCloud.Push.Configuration;
 using System.Diagnostics;
-using Alsaren.vCloud.Common.Extensions;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client;
-using Alsaren.vCloud.Common.Terminal.Rtc.Client.Demuxer;
 using Alsaren.vCloud.Common.Utilities;
 
 namespace Alsaren.vCloud.Common.Terminal.LiveVideos

@@ -294,7 +294,7 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                     {
                         Logger.WriteLineError($"The network connection is abnormal. Please check your network status");
 
-                        // Failed items are stored but not requeued; only Prepared, Waiting and
+                        // Failed items are stored but not requeued; only Idle, Waiting and
                         // Uploading items are uploaded again at startup.
                         sd.Status = UploadStatus.Fail;
                         try
@@ -366,7 +366,7 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                                 OnScanDataChanged(new ScanDataChangedEventArgs(scanData, ScanDataChangeType.Added));
 
                                 // Reupload the unfinished scan data
-                                if (scanData.Status == UploadStatus.Prepared || scanData.Status == UploadStatus.Waiting || scanData.Status == UploadStatus.Uploading)
+                                if (scanData.Status == UploadStatus.Idle || scanData.Status == UploadStatus.Waiting || scanData.Status == UploadStatus.Uploading)
                                 {
                                     UploadScanData(scanData);
                                 }

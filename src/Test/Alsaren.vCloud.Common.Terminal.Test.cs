@@ -10,16 +10,13 @@ using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Tcp;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Infrastructures.Crosses;
 using Alsaren.vCloud.Protocol.Initializers;
 using Alsaren.vCloud.Protocol.Messages.Live;
 using Alsaren.vCloud.Protocol.Messages.Login;
 using Alsaren.vCloud.Protocol.Messages.Terminal;
 using Alsaren.vCloud.Push.Configuration;
 using Alsaren.vCloud.Common.Terminal.Upgraders;
-using Alsaren.vCloud.Common.Terminal.Terminals;
 using Alsaren.IUS.Common.Network;
-using Alsaren.vCloud.Common.Terminal.Connectors;
 
 namespace Alsaren.vCloud.Common.Terminal.Test
 {

@@ -10,9 +10,7 @@ using Alsaren.IUS.Common.Network;
 using Alsaren.IUS.Common.Network.Leaf;
 using Alsaren.IUS.Common.Network.Tcp;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Infrastructures.Crosses;
 using Alsaren.vCloud.Protocol.Initializers;
-using Alsaren.vCloud.Common.Terminal.Connectors;
 namespace Alsaren.vCloud.Common.Terminal.Test
 {
     /// <summary>

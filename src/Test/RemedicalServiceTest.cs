@@ -8,7 +8,6 @@ using Alsaren.IUS.Common.Network.Tcp;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.Common.Storage;
 using Alsaren.vCloud.Common.Storage.Upload;
-using Alsaren.vCloud.Protocol.Messages;
 using Alsaren.vCloud.Protocol.Messages.Terminal.Remedical;
 
 namespace Alsaren.vCloud.Common.Terminal.Test

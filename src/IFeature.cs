@@ -1,0 +1,9 @@
+namespace Alsaren.vCloud.Common.Terminal
+{
+    /// <summary>
+    /// A feature a logged-in terminal offers through GetFeature.
+    /// </summary>
+    public interface IFeature
+    {
+    }
+}
