@@ -18,6 +18,7 @@ namespace vCloudServer
         private readonly Dictionary<Type, Func<LeafConnection, long, Message, Message>> _handlers = new Dictionary<Type, Func<LeafConnection, long, Message, Message>>();
         private readonly Dictionary<string, Action<string[]>> _commands = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase);
         private readonly List<string> _usages = new List<string>();
+        private readonly int _requestedPort;
 
         // Every request is handled under this lock, so the parts keep plain collections.
         protected readonly object Sync = new object();
@@ -37,6 +38,7 @@ namespace vCloudServer
         public StandInServer(string host = "localhost", int port = 9090, string dataFile = null)
         {
             Host = host;
+            _requestedPort = port;
             Data = ServerData.Load(dataFile ?? Path.Combine(AppContext.BaseDirectory, "ServerData.json"));
             SystemInitializer.Initialize();
             TerminalTagsInitializer.Initialize();
@@ -46,6 +48,7 @@ namespace vCloudServer
             _listener.Disconnected += OnDisconnected;
 
             RegisterTerminals();
+            RegisterStore();
             RegisterRemedical();
             RegisterTeaching();
             RegisterLive();
