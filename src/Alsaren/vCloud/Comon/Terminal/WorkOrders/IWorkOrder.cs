@@ -13,7 +13,7 @@ namespace Alsaren.vCloud.Comon.Terminal.WorkOrders
         IList<WorkOrderDoctor> GetDoctors();
         string CreateWorkOrderRecord(string organizationId, string docterId, IEnumerable<string> packageIds, DateTime appointmentTime, WorkOrderPatient patient, IEnumerable<PatientMedicalHistory> medicalHistories);
         /// <summary>
-        /// Gets records page by page through pageIndex and pageSize, narrowed by the filter.
+        /// Gets records page by page through pageIndex (counting from 0) and pageSize, narrowed by the filter.
         /// </summary>
         IList<WorkOrderRecord> GetWorkOrderRecords(int pageIndex, int pageSize, WorkOrderFilter filter);
         void UpdateWorkOrderRecordState(string workOrderRecordId, WorkOrderRecordState state);
