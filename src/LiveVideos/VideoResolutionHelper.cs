@@ -252,8 +252,8 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     if (h % 2 != 0)
                     {
                         h -= 1;
-                        heightRate = h * 1f / height;
                     }
+                    heightRate = h * 1f / height;
                     height = h;
                 }
             }
