@@ -7,6 +7,6 @@ namespace Alsaren.vCloud.Common.Terminal
     {
         public static CrossPlatformHelper Instance { get; } = new CrossPlatformHelper();
 
-        public ICrossPlatformTerminal CrossPlatformTerminal { get; set; }
+        public ICrossPlatformTerminal CrossPlatformTerminal { get; set; } = new DefaultCrossPlatformTerminal();
     }
 }
