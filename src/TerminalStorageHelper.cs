@@ -84,7 +84,7 @@ namespace Alsaren.vCloud.Common.Terminal
                     var creator = new TcpCreator(terminalStorageInfo.StorageServerUrl);
                     // An empty account id is sent; CreateUploadRequest also turns a null one into
                     // empty.
-                    return DefaultUploadFile(creator, filePath, string.Empty, progress);
+                    return DefaultUploadFile(creator, filePath, string.Empty, progress, cancelTokenSource);
                 }
                 if (terminalStorageInfo.StorageType == StorageType.UFile)
                 {
@@ -119,20 +119,20 @@ namespace Alsaren.vCloud.Common.Terminal
         }
         
         /// <summary>
-        /// The buffer returned by the download is discarded here, so this overload only has the
-        /// effect of fetching.
+        /// Returns the downloaded buffer, or null when StorageType is neither Default nor UFile.
         /// </summary>
-        public static void GetFile(string fileToken, UFileStorageInfo terminalStorageInfo, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null)
+        public static IBuffer GetFile(string fileToken, UFileStorageInfo terminalStorageInfo, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null)
         {
             if (terminalStorageInfo.StorageType == StorageType.Default)
             {
                 var creator = new TcpCreator(terminalStorageInfo.StorageServerUrl);
-                DefaultGetFile(creator, fileToken, progress, cancelTokenSource);
+                return DefaultGetFile(creator, fileToken, progress, cancelTokenSource);
             }
             else if (terminalStorageInfo.StorageType == StorageType.UFile)
             {
-                UFileGetFile(fileToken, terminalStorageInfo, progress, cancelTokenSource);
+                return UFileGetFile(fileToken, terminalStorageInfo, progress, cancelTokenSource);
             }
+            return null;
         }
 
         #region UFile
@@ -202,7 +202,7 @@ namespace Alsaren.vCloud.Common.Terminal
         /// </summary>
         /// <param name="creator">连接eMed的通道参数</param>
         /// <returns>文件缓冲区对象</returns>
-        private static string DefaultUploadFile(ITcpCreator creator, string filePath, string accountId, Action<double> progress = null)
+        private static string DefaultUploadFile(ITcpCreator creator, string filePath, string accountId, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null)
         {
             if (creator == null)
             {
@@ -223,7 +223,7 @@ namespace Alsaren.vCloud.Common.Terminal
                     Logger.WriteLineInfo("UploadStoreFile:filePath" + filePath + " begin");
                     // The stream must stay open for the whole loop, since each block is re-read by
                     // position from it.
-                    return UploadFileFromStream(fileStream, accountId, progress, storageLeaf);
+                    return UploadFileFromStream(fileStream, accountId, progress, storageLeaf, cancelTokenSource);
                 }
             }
             finally
@@ -260,9 +260,8 @@ namespace Alsaren.vCloud.Common.Terminal
             // Repeats the initialiser value with no effect.
             currentUploadFileInfo.FileSize = fileSize;
             // Loops until the server returns a FileToken. The server's FilePosition drives
-            // progress, so the server decides what to resend. A one-byte file never enters the
-            // loop and returns a null token.
-            while (fileSize > currentUploadFileInfo.FilePosition + 1)
+            // progress, so the server decides what to resend.
+            while (fileSize > currentUploadFileInfo.FilePosition)
             {
                 // Cancellation returns null, which differs from the empty string used for other
                 // failures.
@@ -868,8 +867,8 @@ namespace Alsaren.vCloud.Common.Terminal
         {
             if (downloadFileResult != null)
             {
-                // Assumes the stream is positioned at its end so blocks append in order;
-                // File.Create and MemoryStream start there, but a reopened cache file starts at 0.
+                // Blocks append at the end; a reopened cache file starts at 0.
+                stream.Seek(0, SeekOrigin.End);
                 BufferSaver.Save(downloadFileResult.FileData, stream);
 
                 if (stream.Length >= downloadFileResult.FileSize)

@@ -122,6 +122,37 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
 
         public void ResumeDownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType)
         {
+            var tcpCreator = new TcpCreator(url);
+            using (var getUpgradeFile = MessagePool.GetMessage<GetUpgradeFileDataRequest>())
+            {
+                getUpgradeFile.Platform = platform;
+                getUpgradeFile.Type = upgradeType;
+
+                // Continues the .tmp an interrupted download left, from its length.
+                var tempPath = packagePath + ".tmp";
+                using (var stream = new FileStream(tempPath, FileMode.Append))
+                {
+                    getUpgradeFile.Position = stream.Length;
+                    var leaf = new ClientLeaf(new LeafIdContext(), LeafMode.Persistent, tcpCreator);
+                    try
+                    {
+                        leaf.Send(getUpgradeFile, sendResult =>
+                        {
+                            var result = GetUpgradeFileDataResult.Convert(sendResult.Result);
+                            if (result != null)
+                            {
+                                var data = result.FileData.GetBytes();
+                                stream.Write(data, 0, data.Length);
+                            }
+                        });
+                    }
+                    finally
+                    {
+                        leaf.Close();
+                    }
+                }
+                File.Move(tempPath, packagePath);
+            }
         }
 
         private void DoDispose()

@@ -6,17 +6,13 @@ namespace Alsaren.IUS.Common.IO
 {
     public static class BufferSaver
     {
-        // Appends at the end of a seekable stream, whatever its position.
+        // Writes the block at the stream's current position.
         public static void Save(IBuffer data, Stream stream)
         {
             var bytes = data?.GetBytes();
             if (bytes == null || bytes.Length == 0)
             {
                 return;
-            }
-            if (stream.CanSeek)
-            {
-                stream.Seek(0, SeekOrigin.End);
             }
             stream.Write(bytes, 0, bytes.Length);
         }

@@ -41,6 +41,9 @@ namespace Alsaren.vCloud.Protocol.Messages.Upgrade
 
         public UpgradeType Type { get; set; }
 
+        // Where in the package the answer starts; 0 for the whole package.
+        public long Position { get; set; }
+
         public static GetUpgradeFileDataRequest Convert(Message message) { return message as GetUpgradeFileDataRequest; }
     }
 
