@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using Alsaren.IUS.Common.Network.Transfer;
 using Alsaren.vCloud.Protocol.Infrastructures;
-using Alsaren.vCloud.Protocol.Messages.Client.Storage;
 using Alsaren.vCloud.Protocol.Messages.Terminal.AfterSales;
 
 namespace vCloudServer
@@ -16,10 +15,6 @@ namespace vCloudServer
     {
         // Each after-sales request a terminal sent, with the terminal's name, in arrival order.
         private readonly List<KeyValuePair<string, Message>> _afterSalesRequests = new List<KeyValuePair<string, Message>>();
-
-        // Object-file records (token, URL) for object store transfers, used only while no other
-        // part answers these requests.
-        private readonly Dictionary<string, string> _objectFiles = new Dictionary<string, string>();
 
         partial void RegisterAfterSales()
         {
@@ -49,23 +44,6 @@ namespace vCloudServer
 
                 return new GetScriptFileDataResult { FileData = new ByteBuffer(Encoding.UTF8.GetBytes(script.Content ?? string.Empty)) };
             });
-
-            if (!_handlers.ContainsKey(typeof(SaveObjectStorageFileInfoRequest)))
-            {
-                On<SaveObjectStorageFileInfoRequest>((connection, req) =>
-                {
-                    var info = req.ClientUploadObjectStorageFileInfoMessage;
-                    _objectFiles[info.Token] = info.FileUrl;
-                    return new SaveObjectStorageFileInfoResult { FileToken = info.Token };
-                });
-            }
-
-            if (!_handlers.ContainsKey(typeof(GetObjectStorageFileInfoRequest)))
-            {
-                On<GetObjectStorageFileInfoRequest>((connection, req) => _objectFiles.TryGetValue(req.FileToken ?? string.Empty, out var url)
-                    ? new GetObjectStorageFileInfoResult { FileUrl = url }
-                    : Error($"File {req.FileToken} does not exist."));
-            }
 
             Command("master <terminal> <user id> <user name>", args => ChangeMaster(args[0], args[1], string.Join(" ", args.Skip(2))));
             Command("pushpatch <terminal> <file token> <patch name>", args => PushPatch(args[0], args[1], string.Join(" ", args.Skip(2))));
