@@ -10,6 +10,7 @@ using Alsaren.vCloud.Protocol.Messages.Client;
 using Alsaren.vCloud.Protocol.Messages.Client.Live;
 using Alsaren.vCloud.Protocol.Messages.Live;
 using Alsaren.vCloud.Protocol.Messages.Rtc;
+using Alsaren.vCloud.Protocol.Messages.Terminal;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Push.Configuration;
 
@@ -31,6 +32,8 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
 
         private readonly object _cameraPushLocker = new object();
         private LiveClient _liveClient;
+        private RtcTerminalClient _rtcTerminalClient;
+        private RtcLiveEventArgs _rtcLive;
 
         public bool AutoProcess { get; set; }
 
@@ -110,14 +113,34 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             var startLiveNotification = StartLiveNotification.Convert(e);
             if (null != startLiveNotification)
             {
-                HandleStatLiveNotification(startLiveNotification);
+                // AutoProcess says whether this class also starts the live client itself.
+                if (AutoProcess)
+                {
+                    HandleStatLiveNotification(startLiveNotification);
+                }
+                if (startLiveNotification.LiveProtocol == LiveProtocol.RTC)
+                {
+                    StartRtcLive(startLiveNotification);
+                }
+            }
+
+            // The server's push-stream commands are handed to the program, which answers through
+            // the event args.
+            if (e is PushStreamRequest pushStreamRequest)
+            {
+                LiveVideoRequested?.Invoke(this, new LiveVideoEventArgs(_leaf, pushStreamRequest.TerminalId,
+                    pushStreamRequest.UserId, pushStreamRequest.UserSource, pushStreamRequest.TerminalSource,
+                    new ChannelData(pushStreamRequest.TerminalChannelId, pushStreamRequest.TerminalChannelUrl),
+                    new ChannelData(pushStreamRequest.CameraChannelId, pushStreamRequest.CameraChannelUrl),
+                    StopPushStreamRequest.Convert(e) != null ? LiveVideoCommandType.Stop : LiveVideoCommandType.Start,
+                    _terminalName));
             }
 
             //收到服务端下发的CloseLiveNotification，停止推流或直播
 
 
             var closeLiveNotification = CloseLiveNotification.Convert(e);
-            if (null != closeLiveNotification)
+            if (null != closeLiveNotification && AutoProcess)
             {
                 // Holds the same lock as the start handler, so a close never interleaves with a
                 // start being applied.
@@ -147,6 +170,60 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     }
                 }
             }
+
+            if (null != closeLiveNotification)
+            {
+                StopRtcLive();
+            }
+        }
+
+        /// <summary>
+        /// Opens the room's client on the live service, closing an earlier one, and tells the
+        /// program the RTC live started; a client that cannot connect is only logged.
+        /// </summary>
+        private void StartRtcLive(StartLiveNotification startLiveNotification)
+        {
+            var rtcLive = new RtcLiveEventArgs(startLiveNotification.IntegerRoomId.ToString(),
+                startLiveNotification.UserSign, LiveVideoCommandType.Start);
+            lock (CombineSmartPushConfiguration.Instance)
+            {
+                CloseRtcTerminalClient();
+                _rtcLive = rtcLive;
+                try
+                {
+                    _rtcTerminalClient = new RtcTerminalClient(startLiveNotification.LiveServiceUrl, rtcLive.RoomId);
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteLineError($"Open RtcTerminalClient ex:{ex}");
+                }
+            }
+            RtcLiveVideoRequestd?.Invoke(this, rtcLive);
+        }
+
+        /// <summary>
+        /// Closes the room's client and tells the program the RTC live stopped; does nothing when
+        /// no RTC live is open.
+        /// </summary>
+        private void StopRtcLive()
+        {
+            RtcLiveEventArgs rtcLive;
+            lock (CombineSmartPushConfiguration.Instance)
+            {
+                rtcLive = _rtcLive;
+                _rtcLive = null;
+                CloseRtcTerminalClient();
+            }
+            if (rtcLive != null)
+            {
+                RtcLiveVideoRequestd?.Invoke(this, new RtcLiveEventArgs(rtcLive.RoomId, rtcLive.UserSign, LiveVideoCommandType.Stop));
+            }
+        }
+
+        private void CloseRtcTerminalClient()
+        {
+            _rtcTerminalClient?.Dispose();
+            _rtcTerminalClient = null;
         }
 
         /// <summary>
@@ -234,6 +311,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             {
                 // Setting the property to null unhooks and disposes the current client.
                 LiveClient = null;//dispose the live client
+                CloseRtcTerminalClient();
 
                 _leaf.MessageArrived -= OnMessageArrived;
                 _disposed = true;
@@ -425,15 +503,15 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         }
 
         /// <summary>
-        /// Only logs an error when no client exists; with a client present it returns without doing
-        /// anything.
+        /// Passes the join on through the room's RTC client; only logs an error when there is none.
         /// </summary>
         public void NotifyServerJoinRoomSuccess(string roomId, string accountId, AccountType accountType)
         {
             lock (CombineSmartPushConfiguration.Instance)
             {
-                if (_liveClient != null)
+                if (_rtcTerminalClient != null)
                 {
+                    _rtcTerminalClient.NotifyServerJoinRoomSuccess(roomId, accountId, accountType);
                     return;
                 }
 

@@ -76,6 +76,8 @@ namespace vCloudServer
 
         public string LiveProtocol { get; set; }
 
+        public int LiveAppId { get; set; }
+
         public int ObjectStorePort { get; set; }
 
         public string StorageSecret { get; set; }
