@@ -924,6 +924,22 @@ namespace Alsaren.vCloud.Common.Terminal
 
         public void NotifyResolutionsToServer(DeviceResolutions deviveResolutions)
         {
+            using (var request = new UpdateTerminalRelatedInfoRequest2
+            {
+                TerminalName = _terminalName,
+                IsMergeChannel = true,
+                TerminalWidth = deviveResolutions.TerminalWidth,
+                TerminalHeight = deviveResolutions.TerminalHeight,
+                CameraWidth = deviveResolutions.CameraWidth,
+                CameraHeight = deviveResolutions.CameraHeight,
+                IsSupportRtc = false,
+            })
+            {
+                if (ResultMessage.Convert(_leaf.Send(request)) != CCR.OK)
+                {
+                    Logger.WriteLineError("UpdateTerminalRelatedInfoRequest failed," + deviveResolutions);
+                }
+            }
         }
 
         public bool IsTerminalOrganizationMissging()

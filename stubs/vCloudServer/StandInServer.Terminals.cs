@@ -46,6 +46,11 @@ namespace vCloudServer
         public Message RelatedInfo { get; set; }
 
         public List<DeviceLogMessage> Logs { get; } = new List<DeviceLogMessage>();
+
+        /// <summary>
+        /// How many device log requests brought the logs.
+        /// </summary>
+        public int LogRequests { get; set; }
     }
 
     public partial class StandInServer
@@ -210,7 +215,12 @@ namespace vCloudServer
             On<CreateDeviceLogsRequest>((connection, req) =>
             {
                 var account = _terminals.FirstOrDefault(t => t.Name == req.TerminalName);
-                account?.Logs.AddRange(req.DeviceLogs ?? new List<DeviceLogMessage>());
+                if (account != null)
+                {
+                    account.Logs.AddRange(req.DeviceLogs ?? new List<DeviceLogMessage>());
+                    account.LogRequests++;
+                }
+
                 return new CreateDeviceLogsResult { IsSuccess = account != null };
             });
 
@@ -234,6 +244,27 @@ namespace vCloudServer
             {
                 ReportImages = _reportImagesOf(req.PatientId).Select(b => (IBuffer)new ByteBuffer(b)).ToList()
             });
+
+            Command("drop <terminal>", args => Drop(args.FirstOrDefault()));
+        }
+
+        /// <summary>
+        /// Closes the terminal's connection from the server side, as a lost network would.
+        /// </summary>
+        public void Drop(string terminalName)
+        {
+            LeafConnection connection;
+            lock (Sync)
+            {
+                connection = _terminals.FirstOrDefault(t => t.Name == terminalName)?.Connection;
+            }
+
+            if (connection == null)
+            {
+                throw new InvalidOperationException($"Terminal {terminalName} is not connected.");
+            }
+
+            connection.Close();
         }
 
         /// <summary>
