@@ -29,6 +29,7 @@ namespace Example
                 .AddFeature(TerminalFeatureType.Remedical)
                 .AddFeature(TerminalFeatureType.WorkOrder)
                 .AddFeature(TerminalFeatureType.LiveVideo)
+                .AddFeature(TerminalFeatureType.AfterSales)
                 .AddFeature(TerminalFeatureType.Upgrade)
                 .AddFeature(TerminalFeatureType.Teaching)
                 .UseLiveVideoInfo(liveVideoInfo)
