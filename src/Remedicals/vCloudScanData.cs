@@ -769,6 +769,24 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                             case "PatientUrInfo":
                                 LoadPatientUrInfo(section.Items, ref patientInfo);
                                 break;
+                            case "AnimalDetail":
+                                patientInfo.AnimalDetail = new AnimalDetail();
+                                foreach (var pair in section.Items)
+                                {
+                                    switch (pair.Key)
+                                    {
+                                        case nameof(AnimalDetail.Species):
+                                            patientInfo.AnimalDetail.Species = pair.Value;
+                                            break;
+                                        case nameof(AnimalDetail.Owner):
+                                            patientInfo.AnimalDetail.Owner = pair.Value;
+                                            break;
+                                        case nameof(AnimalDetail.Breed):
+                                            patientInfo.AnimalDetail.Breed = pair.Value;
+                                            break;
+                                    }
+                                }
+                                break;
                         }
 
                     }

@@ -29,6 +29,8 @@ namespace vCloudServer
 
     public class StudentAccount
     {
+        public string Id { get; set; }
+
         public string Name { get; set; }
 
         public string Password { get; set; }
