@@ -27,6 +27,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         public int Starts, Stops;
         public bool? Mute;
         public string SpeedTest;
+        public LiveStates StopState = LiveStates.Stopped;
 
         public FakePusher(LiveProtocol protocol, uint roomId, Action<LiveStates> report) => (Protocol, RoomId, _report) = (protocol, roomId, report);
 
@@ -37,7 +38,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         public int CameraHeight => 480;
         public event EventHandler<VideoFrameData> PreviewCameraCapured;
         public bool Start(CombineSmartPushConfiguration configuration) => Report(ref Starts, LiveStates.Pushing);
-        public bool Stop() => Report(ref Stops, LiveStates.Stopped);
+        public bool Stop() => Report(ref Stops, StopState);
         public void Capture(VideoFrameData frame) => PreviewCameraCapured?.Invoke(this, frame);
         public void UpdateResolution(CombineSmartPushConfiguration configuration) { }
         public void SetMute(bool isMute) => Mute = isMute;

@@ -77,6 +77,31 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
             }
         }
 
+        [Fact]
+        public void EveryItemIsDoneAgainstTheStandIn()
+        {
+            var cancel = new CancellationTokenSource();
+            using (var server = StartOn9090())
+            using (var terminal = new vCloudTerminalBuilder().UseServer("localhost:9090").UseAccount("device-full", "secret")
+                .UseOrganization("Riverside Hospital").UseWorkingFolder(Path.Combine(Path.GetTempPath(), "vcloud-tests", Guid.NewGuid().ToString("N")))
+                .SqlitePlatform(new SQLite.Net.Interop.SQLitePlatformGeneric()).AddFeature(TerminalFeatureType.Remedical).Connect())
+            {
+                // The remedical item signs its upload through the Remedical feature's hook.
+                Assert.Equal(TerminalStatus.Logon, terminal.Status);
+                var folder = Path.Combine(Path.GetTempPath(), "vcloud-tests", Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                var selfCheck = new VCloudServiceTest("2.0.0.0", folder,
+                    (roomId, terminalId, userSign, resolution, source, report) => new FakePusher(Protocol.Infrastructures.LiveProtocol.RTC, roomId, report) { StopState = Protocol.Infrastructures.LiveStates.PushUserQuited });
+                selfCheck.Execute(cancel, "localhost", 9090, true, true, false, null, "device-full");
+                Assert.Equal(new[] { Done, Done, Done, Done }, Statuses(selfCheck));
+
+                // On a private network the live item checks the push URL with a TCP connection.
+                server.SetPrivateNetwork(true);
+                selfCheck.Retry(cancel);
+                Assert.Equal(new[] { Done, Done, Done, Done }, Statuses(selfCheck));
+            }
+        }
+
         [Theory]
         [InlineData("2.0.0.0", "1.0.0.0", true)]
         [InlineData("2.0.0.0", "2.0.0.0", true)]

@@ -80,8 +80,6 @@ namespace vCloudServer
 
         public int LiveAppId { get; set; }
 
-        public int ObjectStorePort { get; set; }
-
         public string StorageSecret { get; set; }
     }
 }

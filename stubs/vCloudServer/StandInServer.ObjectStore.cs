@@ -43,12 +43,12 @@ namespace vCloudServer
         }
 
         /// <summary>
-        /// The object store listens on the settings' port, or on a free one when the server's own
-        /// port was picked free.
+        /// The object store listens on the port after the server's (9091 beside 9090), or on a
+        /// free one when the server's port was picked free.
         /// </summary>
         partial void StartParts()
         {
-            ObjectStorePort = Port == _requestedPort && _requestedPort != 0 ? Data.Settings.ObjectStorePort : FreePort();
+            ObjectStorePort = _requestedPort == 0 ? FreePort() : _requestedPort + 1;
             _store = new HttpListener();
             _store.Prefixes.Add($"http://{Host}:{ObjectStorePort}/");
             _store.Start();
