@@ -89,38 +89,10 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
 
         public void DownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType)
         {
-            var tcpCreator = new TcpCreator(url);
-            using (var getUpgradeFile = MessagePool.GetMessage<GetUpgradeFileDataRequest>())
-            {
-                getUpgradeFile.Platform = platform;
-                getUpgradeFile.Type = upgradeType;
-
-                var tempPath = packagePath + ".tmp";
-                using (var stream = File.Create(tempPath))
-                {
-                    var leaf = new ClientLeaf(new LeafIdContext(), LeafMode.Persistent, tcpCreator);
-                    try
-                    {
-                        leaf.Send(getUpgradeFile, sendResult =>
-                        {
-                            var result = GetUpgradeFileDataResult.Convert(sendResult.Result);
-                            if (result != null)
-                            {
-                                var data = result.FileData.GetBytes();
-                                stream.Write(data, 0, data.Length);
-                            }
-                        });
-                    }
-                    finally
-                    {
-                        leaf.Close();
-                    }
-                }
-                File.Move(tempPath, packagePath);
-            }
+            DownloadPackage(url, packagePath, platform, upgradeType, FileMode.Create);
         }
 
-        public void ResumeDownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType)
+        private void DownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType, FileMode mode)
         {
             var tcpCreator = new TcpCreator(url);
             using (var getUpgradeFile = MessagePool.GetMessage<GetUpgradeFileDataRequest>())
@@ -128,9 +100,8 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
                 getUpgradeFile.Platform = platform;
                 getUpgradeFile.Type = upgradeType;
 
-                // Continues the .tmp an interrupted download left, from its length.
                 var tempPath = packagePath + ".tmp";
-                using (var stream = new FileStream(tempPath, FileMode.Append))
+                using (var stream = new FileStream(tempPath, mode))
                 {
                     getUpgradeFile.Position = stream.Length;
                     var leaf = new ClientLeaf(new LeafIdContext(), LeafMode.Persistent, tcpCreator);
@@ -153,6 +124,14 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
                 }
                 File.Move(tempPath, packagePath);
             }
+        }
+
+        /// <summary>
+        /// Continues the .tmp an interrupted download left, from its length.
+        /// </summary>
+        public void ResumeDownloadPackage(string url, string packagePath, UpgradePlatform platform, UpgradeType upgradeType)
+        {
+            DownloadPackage(url, packagePath, platform, upgradeType, FileMode.Append);
         }
 
         private void DoDispose()

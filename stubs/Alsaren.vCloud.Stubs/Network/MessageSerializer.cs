@@ -3,6 +3,7 @@ using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Text.Json;
+using Alsaren.IUS.Common.Log;
 
 namespace Alsaren.IUS.Common.Network.Transfer
 {
@@ -67,8 +68,26 @@ namespace Alsaren.IUS.Common.Network.Transfer
             stream.Flush();
         }
 
-        // The payload of the next frame, or null when the stream has ended.
-        public static byte[] ReadFramePayload(Stream stream)
+        // The next frame that decodes, skipping those that do not; null when the stream has ended.
+        public static MessageFrame ReadFrame(Stream stream)
+        {
+            byte[] payload;
+            while ((payload = ReadFramePayload(stream)) != null)
+            {
+                try
+                {
+                    return Decode(payload);
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteLineError($"Skipped a frame: {ex.Message}");
+                }
+            }
+
+            return null;
+        }
+
+        private static byte[] ReadFramePayload(Stream stream)
         {
             var header = new byte[4];
             if (!ReadExactly(stream, header))

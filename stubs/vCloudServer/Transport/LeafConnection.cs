@@ -98,21 +98,10 @@ namespace vCloudServer
             {
                 while (Connected)
                 {
-                    var payload = MessageSerializer.ReadFramePayload(_stream);
-                    if (payload == null)
+                    var frame = MessageSerializer.ReadFrame(_stream);
+                    if (frame == null)
                     {
                         break;
-                    }
-
-                    MessageFrame frame;
-                    try
-                    {
-                        frame = MessageSerializer.Decode(payload);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.WriteLineError($"Skipped a frame: {ex.Message}");
-                        continue;
                     }
 
                     var reply = _listener.Handle(this, frame.Id, frame.Message);

@@ -201,21 +201,10 @@ namespace Alsaren.IUS.Common.Network.Leaf
             {
                 while (_online)
                 {
-                    var payload = MessageSerializer.ReadFramePayload(_stream);
-                    if (payload == null)
+                    var frame = MessageSerializer.ReadFrame(_stream);
+                    if (frame == null)
                     {
                         break;
-                    }
-
-                    MessageFrame frame;
-                    try
-                    {
-                        frame = MessageSerializer.Decode(payload);
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.WriteLineError($"{_logPrefix}skipped a frame from {_creator.Url}: {ex.Message}");
-                        continue;
                     }
 
                     if (frame.AnswerTo != 0 && _pending.TryGetValue(frame.AnswerTo, out var replies) && TryAdd(replies, frame.Message))
