@@ -72,8 +72,8 @@ namespace Alsaren.vCloud.Common.Terminal
             }
         }
         /// <summary>
-        /// The progress callback and cancellation source are only honoured on the TCP path; the
-        /// object-store branch passes neither.
+        /// The cancellation source is only honoured on the TCP path; the object-store branch passes
+        /// the progress but no cancellation source.
         /// </summary>
         public static string UploadFile(string filePath, UFileStorageInfo terminalStorageInfo, Action<double> progress = null, CancellationTokenSource cancelTokenSource = null)
         {
@@ -88,7 +88,7 @@ namespace Alsaren.vCloud.Common.Terminal
                 }
                 if (terminalStorageInfo.StorageType == StorageType.UFile)
                 {
-                    return UFileUploadFile(filePath, terminalStorageInfo);
+                    return UFileUploadFile(filePath, terminalStorageInfo, (f) => { progress?.Invoke(f / 100.0); });
                 }
                 Logger.WriteLineError("StorageType error");
                 return string.Empty;

@@ -229,6 +229,13 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 Assert.Equal(ProgressStatus.Canceled, statuses.Last());
                 Assert.DoesNotContain(ProgressStatus.Finished, statuses);
                 Assert.False(File.Exists(target));
+
+                // An upload to the object store stops on the same command.
+                statuses.Clear();
+                cancel = new CancellationTokenSource();
+                Assert.Null(afterSales.UploadFile(WriteFile(server, "big-up.bin", 2000000), null, cancel));
+                Assert.Equal(ProgressStatus.Canceled, statuses.Last());
+                Assert.DoesNotContain(ProgressStatus.Finished, statuses);
                 Assert.False(failed);
             }
         }

@@ -112,6 +112,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         [Fact]
         public void FailuresAreDeletedOrKeptAndUnfinishedScanDataIsUploadedAtStart()
         {
+            const int Left = 15;
             using (var server = new TestServer())
             {
                 string failed;
@@ -133,15 +134,26 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                     Assert.Equal(UploadStatus.Deleted, missing.Status);
                     Assert.False(File.Exists(sdFile));
                     Assert.Equal(new[] { refused }, remedical.GetScanDatas());
-                    var left = remedical.CreateScanData("exam-3", "wo-3", NewFile(server, "left on disk"), vCloudRemedicalDataType.AlsarenSingle, "", Patient("P-3"), UploadStatus.Idle);
-                    // Disposed here so its finalizer cannot write it into a later test's folder.
-                    ((IDisposable)left).Dispose();
+                    // Items a device program left unfinished, enough that the first is on its way
+                    // while the start still reads the rest; the next start clears the upload hook
+                    // before it builds the feature, as every connect does.
+                    for (var i = 0; i < Left; i++)
+                    {
+                        var status = new[] { UploadStatus.Idle, UploadStatus.Waiting, UploadStatus.Uploading }[i % 3];
+                        var left = remedical.CreateScanData("exam-left-" + i, "wo-3", NewFile(server, "left " + i), vCloudRemedicalDataType.AlsarenSingle, "", Patient("P-left-" + i), status);
+                        // Disposed here so its finalizer cannot write it into a later test's folder.
+                        ((IDisposable)left).Dispose();
+                    }
                 }
 
                 using (var terminal = Connect(server))
                 {
                     var remedical = Remedical(terminal);
-                    Assert.True(Until(() => Images(terminal, "P-3") == "left on disk" && remedical.GetScanDatas().Count() == 1));
+                    Assert.True(Until(() => remedical.GetScanDatas().Count() == 1));
+                    for (var i = 0; i < Left; i++)
+                    {
+                        Assert.Equal("left " + i, Images(terminal, "P-left-" + i));
+                    }
                     var listed = remedical.GetScanDatas().Single();
                     Assert.Equal(UploadStatus.Fail, listed.Status);
                     Assert.Equal(failed + ".vid", listed.VidFilePath);

@@ -59,8 +59,10 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
             {
                 var info = LoginStorage(server, type);
                 var data = Bytes(2 * Block + 12345);
-                var token = TerminalStorageHelper.UploadFile(WriteFile(server, data), info);
+                var uploaded = new List<double>();
+                var token = TerminalStorageHelper.UploadFile(WriteFile(server, data), info, uploaded.Add);
                 Assert.False(string.IsNullOrEmpty(token));
+                Assert.Equal(1.0, uploaded[uploaded.Count - 1]);
 
                 var progress = new List<double>();
                 var target = Path.Combine(server.WorkingFolder, "down", "copy.bin");

@@ -50,16 +50,16 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
             _terminalId = terminalId;
             _leaf = leaf;
             _examRecordCaches = SqliteDbAccessor.Instance.GetAll<ExamRecordCache>();
-            // This may call UploadScanData, so the uploader and the event handlers must already
-            // exist at this point.
-            LoadScanDatas();
-
             // The hook is static and shared, so only the first instance sets it; later instances
             // leave the existing hook in place.
             if (UploadHelper.GetAuthorization == null)
             {
                 UploadHelper.GetAuthorization = GetAuthorization;
             }
+
+            // This may call UploadScanData, so the uploader and the event handlers must already
+            // exist at this point.
+            LoadScanDatas();
 
             _terminalStorageInfo = null;
         }
