@@ -355,8 +355,10 @@ namespace Alsaren.vCloud.Common.Terminal
         {
             try
             {
-                var ping = new Ping();
-                return ping.Send(host, 3000);
+                using (var ping = new Ping())
+                {
+                    return ping.Send(host, 3000);
+                }
             }
             catch (Exception)
             {

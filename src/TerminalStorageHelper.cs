@@ -183,7 +183,7 @@ namespace Alsaren.vCloud.Common.Terminal
         {
             // The whole file is read into memory, so file size is limited by available memory and
             // by array length.
-            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 var fileData = new byte[fileStream.Length];
                 // A single Read call is relied on to fill the buffer; the return count is not

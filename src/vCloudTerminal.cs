@@ -436,6 +436,7 @@ namespace Alsaren.vCloud.Common.Terminal
                 // Logoning is a passing state. Status becomes Logon only after all features are
                 // built, so listeners see Logon with features ready.
                 Status = TerminalStatus.Logoning;
+                _heartRateKeeper?.Stop();
                 _heartRateKeeper = new HeartRateKeeper(accountSessionId, _leaf, _heartRateCycle);
                 _heartRateKeeper.Start();
 

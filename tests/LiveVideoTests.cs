@@ -353,6 +353,15 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
 
                 Assert.Equal(offlined, reported.Wait(offlined ? 5000 : 300));
                 keeper.Stop();
+                if (roomOpen)
+                {
+                    // A keeper started again after a stop beats again.
+                    Thread.Sleep(100);
+                    var beats = f.Room.Heartbeats;
+                    keeper.Start();
+                    Wait(() => f.Room.Heartbeats > beats);
+                    keeper.Stop();
+                }
             }
         }
     }

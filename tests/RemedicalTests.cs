@@ -84,6 +84,22 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         }
 
         [Fact]
+        public void ScanDataWithoutPatientInfoGetsARecordAndIsUploaded()
+        {
+            using (var server = new TestServer())
+            using (var terminal = Connect(server))
+            {
+                var remedical = Remedical(terminal);
+                var data = remedical.CreateScanData("exam-1", "wo-1", NewFile(server, "scan"), vCloudRemedicalDataType.AlsarenSingle, "", null, UploadStatus.Idle);
+
+                remedical.UploadScanData(data);
+
+                Assert.True(Until(() => data.Status == UploadStatus.Uploaded));
+                Assert.False(string.IsNullOrEmpty(data.ExamRecordId));
+            }
+        }
+
+        [Fact]
         public void ExamRecordIsCachedAcrossRestartsUntilCleared()
         {
             using (var server = new TestServer())

@@ -74,6 +74,10 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
 
                 Assert.Equal(new[] { "LiveUsService TestBeginned", "LiveUsService TestDone" }, reports);
                 Assert.Equal(new[] { Done, Done, "Skipped", Done }, Statuses(selfCheck));
+
+                // A new run tests every item again.
+                selfCheck.Execute(cancel, "localhost", 9090, false, true, false, null, "device-sc");
+                Assert.Equal(new[] { Done, Done, "CanSkipped", "None" }, Statuses(selfCheck));
             }
         }
 

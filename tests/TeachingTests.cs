@@ -140,6 +140,31 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         }
 
         [Fact]
+        public void LoggingInAgainLeavesQueuedCapturesToTheirUpload()
+        {
+            const int Count = 15;
+            using (var server = new TestServer())
+            using (var terminal = Connect(server))
+            {
+                var teaching = Teaching(terminal);
+                var added = new List<string>();
+                teaching.CaptureDataChanged += (s, e) => { lock (added) if (e.ChangeType == ScanDataChangeType.Added) added.Add(e.CaptureData.Id); };
+                teaching.StudentLogin("student01", "123456");
+                var captures = Enumerable.Range(0, Count).Select(i => "capture " + i).ToArray();
+                foreach (var text in captures)
+                {
+                    teaching.UploadCaptureData(teaching.CreateCaptureData(NewFile(server, text), UploadStatus.Idle));
+                }
+
+                Assert.Equal(StudentAccountState.Connected, teaching.StudentLogin("student01", "123456"));
+
+                Assert.True(Until(() => Captures(server) == string.Join(",", captures) && !teaching.GetCaptureDatas().Any()));
+                Assert.Equal(Count, added.Distinct().Count());
+                Assert.Equal(Count, added.Count);
+            }
+        }
+
+        [Fact]
         public void CaptureFileRoundTripsFromItsStatusFolder()
         {
             using (var server = new TestServer())

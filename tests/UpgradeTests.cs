@@ -27,6 +27,8 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 Assert.Null(upgraders.GetUpgradeVersion(UpgradePlatform.Arm64, UpgradeType.Patch));
 
                 var path = Path.Combine(server.WorkingFolder, "package.bin");
+                // A package from an earlier download is replaced.
+                File.WriteAllText(path, "earlier package");
                 upgraders.DownloadPackage(package.Url, path, UpgradePlatform.X64, UpgradeType.Full);
                 var bytes = File.ReadAllBytes(path);
                 Assert.Equal(server.Server.GetUpgradePackage(UpgradePlatform.X64, UpgradeType.Full), bytes);

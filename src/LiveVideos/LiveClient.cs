@@ -100,9 +100,15 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 }
 
                 // The keeper is created only after a successful start, so Stop can treat a null
-                // keeper as nothing to tear down.
+                // keeper as nothing to tear down. A keeper from a start not yet reported as
+                // Pushing is stopped first.
                 if (isSuccess)
                 {
+                    if (_pushConnectionKeeper != null)
+                    {
+                        _pushConnectionKeeper.Offlined -= OnOfflined;
+                        _pushConnectionKeeper.Stop();
+                    }
                     _pushConnectionKeeper = new PushConnectionKeeper(pushConfig.TerminalId, pushConfig.LiveServiceUrl, _clientLeaf);
                     _pushConnectionKeeper.Offlined += OnOfflined;
                     _pushConnectionKeeper.Start();
@@ -283,7 +289,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 // otherwise nothing happens.
                 if (_clientLeaf != null && _clientLeaf.Online && CombineSmartPushConfiguration.Instance.PushStatus == LivePushStatus.Pushing)
                 {
-                    var request = MessagePool.GetMessage<CheckTerminalRoomRequest>();
+                    using var request = MessagePool.GetMessage<CheckTerminalRoomRequest>();
                     request.TerminalId = CombineSmartPushConfiguration.Instance.TerminalId;
                     var res = CheckTerminalRoomResult.Convert(_clientLeaf.Send(request, 10000));
                     // If the server reports no room, or gives no answer, the stream is marked

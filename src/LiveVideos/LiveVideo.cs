@@ -355,16 +355,16 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         }
 
         /// <summary>
-        /// Applies camera, audio and preview settings under _cameraPushLocker. The stored enable
-        /// flags are compared with the new ones before they are overwritten, so this order must be
-        /// kept.
+        /// Applies camera, audio and preview settings under the lock that start, close and join-room
+        /// handling take. The stored enable flags are compared with the new ones before they are
+        /// overwritten, so this order must be kept.
         /// </summary>
         public void ChangeCameraSettings(bool enableCameraLive, string cameraId, string audioDeviceId,
             bool showPreviewImage, ResolutionMode resolutionMode, bool enableLiveVideo,
             bool isMute, string serialNumber = "", string terminalMode = "", 
             string terminalCPU="", string terminalOS="", bool resolutionChanged = false)
         {
-            lock (_cameraPushLocker)
+            lock (CombineSmartPushConfiguration.Instance)
             {
                 var config = CombineSmartPushConfiguration.Instance;
                 var updateTerminalInfo = false;
@@ -540,14 +540,17 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 IsSupportRtc = supportRtc,
             })
             {
-                // Sent synchronously. The success line is logged even after the failure line.
+                // Sent synchronously.
                 var responseMessage =
                     ResultMessage.Convert(_leaf.Send(request));
                 if (responseMessage != CCR.OK)
                 {
                     Logger.WriteLineError("UpdateTerminalRelatedInfoRequest failed in live video event args,RTMP:" + rtmpResolutions + ",RTC:" + rtcResolutions);
                 }
-                Logger.WriteLineInfo("UpdateTerminalRelatedInfoRequest success,RTMP:" + rtmpResolutions + ",RTC:" + rtcResolutions);
+                else
+                {
+                    Logger.WriteLineInfo("UpdateTerminalRelatedInfoRequest success,RTMP:" + rtmpResolutions + ",RTC:" + rtcResolutions);
+                }
             }
         }
 

@@ -81,8 +81,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         }
 
         /// <summary>
-        /// Always reports RTC as unsupported, and always logs the success line even after a
-        /// failure.
+        /// Always reports RTC as unsupported.
         /// </summary>
         public void NotifyServerTerminalAndCameraInfo(DeviceResolutions resolutions)
         {
@@ -103,7 +102,10 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 {
                     Logger.WriteLineError("UpdateTerminalRelatedInfoRequest failed in live video event args," + resolutions);
                 }
-                Logger.WriteLineInfo("UpdateTerminalRelatedInfoRequest success," + resolutions);
+                else
+                {
+                    Logger.WriteLineInfo("UpdateTerminalRelatedInfoRequest success," + resolutions);
+                }
             }
         }
 

@@ -110,10 +110,10 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
     public class CameraPushConfiguration : PushConfiguration
     {
         /// <summary>
-        /// This hides the base VideoDevicePath, so a value set through a PushConfiguration
-        /// reference is not the one ToArguments writes.
+        /// The base VideoDevicePath, so a value set through a PushConfiguration reference is the
+        /// one ToArguments writes.
         /// </summary>
-        public string VideoDevicePath { get; set; }
+        public new string VideoDevicePath { get => base.VideoDevicePath; set => base.VideoDevicePath = value; }
 
         public CameraPushConfiguration(
             string videoDevicePath, 

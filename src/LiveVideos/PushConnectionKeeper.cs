@@ -23,11 +23,11 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         /// </summary>
         private readonly int _chechInterminal=4;
         /// <summary>
-        /// Stop sets this event so a pending wait ends at once. Nothing resets it, so after a Stop
-        /// every later wait returns immediately.
+        /// Stop sets this event so a pending wait ends at once; Start resets it.
         /// </summary>
         private readonly ManualResetEvent _waitEvent=new ManualResetEvent(false);
         private ClientLeaf _clientLeaf;
+        private readonly TcpCreator _tcpCreator;
         /// <summary>
         /// Written by Stop and by the timeout path, and read from pool threads, so it is volatile.
         /// </summary>
@@ -54,6 +54,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             var ip = arr[0];
             var port = Convert.ToInt32(arr[1]);
             var tcpCreator = new TcpCreator(ip,port);
+            _tcpCreator = tcpCreator;
             // The leaf may come up offline. That is only logged here, and the first failed
             // heartbeat handles it.
             _clientLeaf=new ClientLeaf(new LeafIdContext(),LeafMode.Client,tcpCreator, "Terminal.PushConnection:");
@@ -69,11 +70,16 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
 
         /// <summary>
         /// Each call starts a new chain of checks. Calling it twice without a Stop runs two chains
-        /// side by side.
+        /// side by side. After a Stop it connects a new leaf.
         /// </summary>
         public void Start()
         {
             _stopped = false;
+            _waitEvent.Reset();
+            if (_clientLeaf == null)
+            {
+                _clientLeaf = new ClientLeaf(new LeafIdContext(), LeafMode.Client, _tcpCreator, "Terminal.PushConnection:");
+            }
             Logger.WriteLineInfo("Push connection keeper is started url:"+_liveServiceUrl);
             Task.Run((Action) DoCheck);
         }

@@ -32,13 +32,15 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
         }
 
         /// <summary>
-        /// Only ExamId is set here. ExamRecordId, WorkOrderId and CreateTime are not copied from
-        /// the record, so they are stored as empty unless set separately.
+        /// The record's id and work order id are stored with the exam id, and the time it is made.
         /// </summary>
         public ExamRecordCache(string examId, IvCloudExamRecord examRecord)
         {
             ExamId = examId;
             _examRecord = examRecord;
+            ExamRecordId = examRecord.Id;
+            WorkOrderId = examRecord.WorkOrderId;
+            CreateTime = DateTime.Now;
         }
 
         /// <summary>

@@ -183,7 +183,7 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
 
         /// <summary>
         /// Queues the scan data; uploads run one at a time in the order they were added. An entry
-        /// with the same id is unsubscribed and disposed, then replaced.
+        /// with the same id is unsubscribed and, unless it is this object, disposed, then replaced.
         /// </summary>
         public void UploadScanData(IvCloudScanData data)
         {
@@ -199,7 +199,10 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                 (k, exist) =>
                 {
                     exist.StatusChanged -= OnScanDataStatusChanged;
-                    exist.Dispose();
+                    if (exist != scanData)
+                    {
+                        exist.Dispose();
+                    }
 
                     return scanData;
                 }
@@ -230,18 +233,18 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                     {
                         var gender = PatientGenderType.Unassigned;
                         // Read from the captured scanData rather than sd; both refer to the same
-                        // object passed to Add.
-                        if (scanData.PatientInfo.IsMale != null)
+                        // object passed to Add. Without patient info the record has none.
+                        if (scanData.PatientInfo?.IsMale != null)
                         {
                             gender = scanData.PatientInfo.IsMale.Value ? PatientGenderType.Male : PatientGenderType.Female;
                         }
 
                         var patient = new PatientBasicInfo
                         {
-                            Id = scanData.PatientInfo.PatientId,
-                            FirstName = scanData.PatientInfo.FirstName,
-                            LastName = scanData.PatientInfo.LastName,
-                            Birthday = scanData.PatientInfo.Birthday,
+                            Id = scanData.PatientInfo?.PatientId,
+                            FirstName = scanData.PatientInfo?.FirstName,
+                            LastName = scanData.PatientInfo?.LastName,
+                            Birthday = scanData.PatientInfo?.Birthday,
                             GenderType = gender
                         };
 
@@ -362,13 +365,15 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
 
                                 scanData.StatusChanged += OnScanDataStatusChanged;
 
-                                // Notify the change
-                                OnScanDataChanged(new ScanDataChangedEventArgs(scanData, ScanDataChangeType.Added));
-
-                                // Reupload the unfinished scan data
+                                // Reupload the unfinished scan data, which notifies the change
                                 if (scanData.Status == UploadStatus.Idle || scanData.Status == UploadStatus.Waiting || scanData.Status == UploadStatus.Uploading)
                                 {
                                     UploadScanData(scanData);
+                                }
+                                else
+                                {
+                                    // Notify the change
+                                    OnScanDataChanged(new ScanDataChangedEventArgs(scanData, ScanDataChangeType.Added));
                                 }
                             }
                         }

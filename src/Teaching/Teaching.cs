@@ -275,14 +275,18 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                 throw new InvalidOperationException("Not supported scan data.");
             }
 
-            // When an entry with the same Id already exists, it is unhooked and disposed before
-            // the new object replaces it, so only one instance reacts to status events.
+            // When an entry with the same Id already exists, it is unhooked and, unless it is this
+            // object, disposed before the new object replaces it, so only one instance reacts to
+            // status events.
             _uploadingCaptureDatas.AddOrUpdate(captureData.Id,
                 (s) => captureData,
                 (s, exist) =>
                     {
                         exist.StatusChanged -= OnCaptureDataStatusChanged;
-                        exist.Dispose();
+                        if (exist != captureData)
+                        {
+                            exist.Dispose();
+                        }
                         return captureData;
                     });
             captureData.StatusChanged += OnCaptureDataStatusChanged;
@@ -381,6 +385,12 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                     string[] fileNames = Directory.GetFiles(subfolder, "*.tcd");
                     foreach (string fileName in fileNames)
                     {
+                        // A capture already held, queued or uploading since an earlier login, is
+                        // left to its upload; the file name is its Id.
+                        if (_uploadingCaptureDatas.ContainsKey(Path.GetFileNameWithoutExtension(fileName)))
+                        {
+                            continue;
+                        }
                         // Deserializing builds a new capture and re-saves its .tcd in the folder
                         // that matches its saved status.
                         TeachingCaptureData data = TeachingCaptureDataSerializer.Deserialize(_leaf, fileName);
@@ -398,7 +408,6 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                                                 });
 
                                 data.StatusChanged += OnCaptureDataStatusChanged;
-                                OnScanDataChanged(new CaptureDataChangedArgs(data, ScanDataChangeType.Added));
 
                                 // Captures that were pending, or interrupted mid-upload, are
                                 // queued again. Failed ones are only listed and wait for a manual
@@ -407,11 +416,14 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                                     data.Status == UploadStatus.Waiting ||
                                     data.Status == UploadStatus.Uploading)
                                 {
-                                    // UploadCaptureData replaces the entry just added with the
-                                    // same object, so this object is disposed and then reused.
-                                    // Disposal only saves it once.
+                                    // UploadCaptureData keeps the entry just added, which is this
+                                    // object, and reports it as added.
                                     UploadCaptureData(data);
-                                }                                                               
+                                }
+                                else
+                                {
+                                    OnScanDataChanged(new CaptureDataChangedArgs(data, ScanDataChangeType.Added));
+                                }
                             }
                         }
                     }

@@ -78,7 +78,8 @@ namespace Alsaren.vCloud.Common.Terminal.Test
 
         /// <summary>
         /// Settings are stored on the instance before the run, because the items read them back
-        /// through VCloudServiceTest while they run.
+        /// through VCloudServiceTest while they run. Every status is reset, so a new run tests all
+        /// items.
         /// </summary>
         public void Execute(CancellationTokenSource cancelTokenSource, string vCloudHost, int vCloudPort, bool enableRemedicalService,
             bool enableLiveUsService, bool livePushing, ILiveVideo liveVideo = null, string terminalName = null)
@@ -91,6 +92,11 @@ namespace Alsaren.vCloud.Common.Terminal.Test
             LivePushing = livePushing;
             LiveVideo = liveVideo;
             Logger.WriteLineInfo("vCloudServiceTest - Execute vCloud server test");
+            foreach (var item in Items)
+            {
+                item.Status = VCloudTestItemStatus.None;
+            }
+
             RunTest(cancelTokenSource);
         }
         

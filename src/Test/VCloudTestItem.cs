@@ -54,6 +54,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                 }
             }));
 
+            thread.IsBackground = true;
             thread.Start();
 
             // The default wait is 5000 ms. After a timeout, result is set to Timeout no matter
@@ -64,7 +65,8 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                 {
                     // Thread.Abort is not supported on .NET Core and later and throws
                     // PlatformNotSupportedException, which is caught here. In that case the worker
-                    // thread keeps running in the background.
+                    // thread keeps running in the background, where it does not keep the process
+                    // alive.
                     thread.Abort();
                 }
                 catch (Exception ex)
@@ -98,6 +100,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                 }
             }));
 
+            thread.IsBackground = true;
             thread.Start();
 
             if (!thread.Join(timeout))

@@ -122,7 +122,8 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
                         leaf.Close();
                     }
                 }
-                File.Move(tempPath, packagePath);
+                // A package from an earlier download is replaced.
+                File.Move(tempPath, packagePath, true);
             }
         }
 
