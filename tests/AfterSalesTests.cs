@@ -13,6 +13,7 @@ using Alsaren.vCloud.Common.Terminal.Test;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Terminal.AfterSales;
 using Xunit;
+using static Alsaren.vCloud.Common.Terminal.Tests.TestServer;
 
 namespace Alsaren.vCloud.Common.Terminal.Tests
 {
@@ -28,11 +29,6 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         private static IAfterSales Feature(IvCloudTerminal terminal)
         {
             return terminal.GetFeature<IAfterSales>(TerminalFeatureType.AfterSales);
-        }
-
-        private static bool WaitFor(Func<bool> condition, int timeout = 3000)
-        {
-            return SpinWait.SpinUntil(condition, timeout);
         }
 
         private static string WriteFile(TestServer server, string name, int size)
@@ -64,7 +60,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 server.Server.ExcuteApi(Name, "/probe/temperature", "{\"unit\":\"C\"}", 3);
                 server.Server.Execute("runscript device-as collect-logs.sh days:int=3 verbose:bool=true");
 
-                Assert.True(WaitFor(() => { lock (seen) return seen.Count == 5; }));
+                Assert.True(Until(() => { lock (seen) return seen.Count == 5; }));
                 Assert.Equal(new[]
                 {
                     "master engineer-7 Kim",
@@ -77,7 +73,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 // Once disposed the feature no longer listens.
                 ((IDisposable)afterSales).Dispose();
                 server.Server.ChangeMaster(Name, "engineer-8", "Lee");
-                Assert.False(WaitFor(() => { lock (seen) return seen.Count > 5; }, 300));
+                Assert.False(Until(() => { lock (seen) return seen.Count > 5; }, 300));
             }
         }
 
@@ -163,7 +159,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 var patched = false;
                 afterSales.PushPatchEvent += (s, e) => patched = true;
                 server.Server.PushPatch(Name, logRequest.FileToken, "logs as patch");
-                Assert.True(WaitFor(() => patched));
+                Assert.True(Until(() => patched));
                 events.Clear();
                 var logCopy = Path.Combine(server.WorkingFolder, "down", "device.log");
                 afterSales.GetFile(logRequest.FileToken, logCopy);
@@ -190,12 +186,12 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 afterSales.SetRemoteServicStatus(false, null);
                 server.Server.PushPatch(Name, "refused", "p1");
                 server.Server.ChangeMaster(Name, "engineer-7", "Kim");
-                Assert.True(WaitFor(() => Volatile.Read(ref masters) == 1));
+                Assert.True(Until(() => Volatile.Read(ref masters) == 1));
                 Assert.Equal(new[] { "RemoteServiceDisabled" }, failures);
 
                 afterSales.SetRemoteServicStatus(true, null);
                 server.Server.PushPatch(Name, "accepted", "p2");
-                Assert.True(WaitFor(() => { lock (patches) return patches.Count > 0; }));
+                Assert.True(Until(() => { lock (patches) return patches.Count > 0; }));
                 Assert.Equal(new[] { "accepted" }, patches);
                 Assert.Single(failures);
             }
@@ -220,7 +216,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                     if (statuses.Count == 1)
                     {
                         server.Server.CancelAfterSalesTask(Name);
-                        Assert.True(WaitFor(() => cancel.IsCancellationRequested));
+                        Assert.True(Until(() => cancel.IsCancellationRequested));
                     }
                 };
 

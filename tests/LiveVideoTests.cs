@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Alsaren.IUS.Common.Network.Leaf;
@@ -100,13 +99,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
 
         public static void Wait(Func<bool> condition)
         {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 8000)
-            {
-                Thread.Sleep(20);
-            }
-
-            Assert.True(condition());
+            Assert.True(TestServer.Until(condition));
         }
 
         private FakePusher Add(FakePusher pusher)

@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Alsaren.vCloud.Common.Terminal.Remedicals;
 using Xunit;
+using static Alsaren.vCloud.Common.Terminal.Tests.TestServer;
 
 namespace Alsaren.vCloud.Common.Terminal.Tests
 {
@@ -20,17 +20,6 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
         private static IRemedical Remedical(IvCloudTerminal terminal)
         {
             return terminal.GetFeature<IRemedical>(TerminalFeatureType.Remedical);
-        }
-
-        internal static bool Until(Func<bool> done)
-        {
-            var end = DateTime.Now.AddSeconds(5);
-            while (!done() && DateTime.Now < end)
-            {
-                Thread.Sleep(20);
-            }
-
-            return done();
         }
 
         internal static string NewFile(TestServer server, string text)

@@ -168,7 +168,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
             using (var server = serverRuns ? StartOn9090() : null)
             {
                 // Port 0: a port where nothing listens.
-                port = port == 0 ? FreePort() : port;
+                port = port == 0 ? StandInServer.FreePort() : port;
                 var selfCheck = NewSelfCheck("2.0.0.0", reports);
                 selfCheck.Execute(new CancellationTokenSource(), host, port, true, true, false);
 
@@ -223,15 +223,6 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
             var loopback = new ConnectInfo { Host = "localhost", Port = 9090 };
 
             Assert.Null(vCloudTerminalBuilder.GetFasterAddressInfo(new[] { loopback }));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private class ConnectInfo : ITerminalConnectInfo

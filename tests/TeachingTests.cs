@@ -7,6 +7,7 @@ using Alsaren.vCloud.Common.Terminal.Teaching;
 using Alsaren.vCloud.Protocol.Infrastructures;
 using Xunit;
 using static Alsaren.vCloud.Common.Terminal.Tests.RemedicalTests;
+using static Alsaren.vCloud.Common.Terminal.Tests.TestServer;
 
 namespace Alsaren.vCloud.Common.Terminal.Tests
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using Alsaren.vCloud.Common.Terminal.DeviceLogs;
 using Alsaren.vCloud.Common.Terminal.Remedicals;
 using Alsaren.vCloud.Common.Terminal.Teaching;
@@ -11,6 +9,7 @@ using Alsaren.vCloud.Protocol.Infrastructures;
 using Alsaren.vCloud.Protocol.Messages.Terminal;
 using Alsaren.vCloud.Push.Configuration;
 using Xunit;
+using static Alsaren.vCloud.Common.Terminal.Tests.TestServer;
 
 namespace Alsaren.vCloud.Common.Terminal.Tests
 {
@@ -204,7 +203,7 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
 
                 server.Server.Drop("device-001");
 
-                Assert.True(WaitFor(() => { lock (statuses) return statuses.LastOrDefault() == TerminalStatus.Logon; }, 15000));
+                Assert.True(Until(() => { lock (statuses) return statuses.LastOrDefault() == TerminalStatus.Logon; }, 15000));
                 lock (statuses)
                 {
                     Assert.Equal(new[] { TerminalStatus.Offline, TerminalStatus.Online, TerminalStatus.Reconnecting, TerminalStatus.Logoning, TerminalStatus.Logon }, statuses);
@@ -224,25 +223,9 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
             using (var second = server.Builder("device-001").Connect())
             {
                 Assert.Equal(TerminalStatus.Logon, second.Status);
-                Assert.True(WaitFor(() => first.Status == TerminalStatus.ReplacedNotification, 5000));
+                Assert.True(Until(() => first.Status == TerminalStatus.ReplacedNotification, 5000));
                 Assert.Equal(TerminalStatus.Logon, second.Status);
             }
-        }
-
-        private static bool WaitFor(Func<bool> condition, int timeoutMs)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > timeoutMs)
-                {
-                    return false;
-                }
-
-                Thread.Sleep(50);
-            }
-
-            return true;
         }
     }
 }

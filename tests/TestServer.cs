@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Alsaren.vCloud.Common.Terminal;
 using SQLite.Net.Interop;
 using vCloudServer;
@@ -37,6 +39,20 @@ namespace Alsaren.vCloud.Common.Terminal.Tests
                 .UseOrganization(organization)
                 .UseWorkingFolder(WorkingFolder)
                 .SqlitePlatform(new SQLitePlatformGeneric());
+        }
+
+        /// <summary>
+        /// Waits until the condition holds or the time runs out; returns whether it holds.
+        /// </summary>
+        public static bool Until(Func<bool> done, int timeoutMs = 8000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < timeoutMs)
+            {
+                Thread.Sleep(20);
+            }
+
+            return done();
         }
 
         public void Dispose()

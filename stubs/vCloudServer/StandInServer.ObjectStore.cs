@@ -60,7 +60,7 @@ namespace vCloudServer
             _store?.Close();
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
