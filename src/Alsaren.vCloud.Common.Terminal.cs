@@ -324,10 +324,10 @@ namespace Alsaren.vCloud.Common.Terminal
 
                 long connectTime = long.MaxValue;
 
-                foreach (var connectAddess in connectAddessInfos)
+                foreach (var connectAddress in connectAddessInfos)
                 {
-                    var pingReply = Ping(connectAddess.Host);
-                    Logger.WriteLineInfo(string.Format("Terminal Ping:{0} Status：{1} RoundtripTime:{2}", connectAddess.Host,
+                    var pingReply = Ping(connectAddress.Host);
+                    Logger.WriteLineInfo(string.Format("Terminal Ping:{0} Status：{1} RoundtripTime:{2}", connectAddress.Host,
                         pingReply?.Status, pingReply?.RoundtripTime));
 
                     if (pingReply != null && pingReply.Status == IPStatus.Success)
@@ -335,7 +335,7 @@ namespace Alsaren.vCloud.Common.Terminal
                         if (pingReply.RoundtripTime < connectTime)
                         {
                             connectTime = pingReply.RoundtripTime;
-                            connect = connectAddess;
+                            connect = connectAddress;
                         }
                     }
                 }

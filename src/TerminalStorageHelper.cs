@@ -319,29 +319,29 @@ namespace Alsaren.vCloud.Common.Terminal
             Logger.WriteLineInfo("UploadStoreFile CreateUploadRequest begin");
             int filePosition = currentUploadFileInfo.FilePosition;
             // Inclusive end index: 0 + 4194304 - 1 = 4194303, a 4 MB block.
-            int filePosition1 = filePosition + BlockSize - 1;
+            int blockEndPosition = filePosition + BlockSize - 1;
 
             int fileLastPosition = fileSize - 1;
-            if (filePosition1 > fileLastPosition)
+            if (blockEndPosition > fileLastPosition)
             {
                 if ((fileLastPosition - currentUploadFileInfo.FilePosition) > MinBlockSize)
                 {
                     // For example, a 10 MB file at position 8388608 has 2097151 bytes past it,
                     // more than 1 MB, so the end becomes 9437184 and 1048577 bytes are sent; the
                     // next request picks up from the server's new position.
-                    filePosition1 = currentUploadFileInfo.FilePosition + MinBlockSize;
+                    blockEndPosition = currentUploadFileInfo.FilePosition + MinBlockSize;
                 }
                 else
                 {
-                    filePosition1 = fileLastPosition;
+                    blockEndPosition = fileLastPosition;
                 }
             }
-            if (filePosition1 == fileLastPosition)
+            if (blockEndPosition == fileLastPosition)
             {
-                filePosition1 = fileLastPosition;
+                blockEndPosition = fileLastPosition;
             }
             // Inclusive bounds, so the byte count adds one; 0..4194303 gives 4194304.
-            var blockSize = filePosition1 - filePosition + 1;
+            var blockSize = blockEndPosition - filePosition + 1;
 
             // Repositioned from the request's position, not the stream's, so resent or skipped
             // ranges follow the server.
@@ -640,7 +640,7 @@ namespace Alsaren.vCloud.Common.Terminal
                     };
                     // The timeout defaults to 0 here, whereas the file-path overload uses 10000.
                     var result = storageLeaf.Send(request, timeout);
-                    isOk = HanderDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
+                    isOk = HandleDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
 
                     data = stream.ToArray();
                 }
@@ -751,7 +751,7 @@ namespace Alsaren.vCloud.Common.Terminal
                         };
                         var token = storageLeaf.ApplyToken();
                         var result = storageLeaf.Send(token, request, 10000);
-                        isOk = HanderDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
+                        isOk = HandleDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
                     }
                 }
                 // Deleting first is needed because File.Move fails when the destination exists.
@@ -818,7 +818,7 @@ namespace Alsaren.vCloud.Common.Terminal
                     };
                     var token = storageLeaf.ApplyToken();
                     var result = storageLeaf.Send(token, request, timeout);
-                    isOk = HanderDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
+                    isOk = HandleDownloadFileResult(DownloadStorageFileResult.Convert(result), progress, stream, result);
                 }
             }
             if (progress != null)
@@ -860,7 +860,7 @@ namespace Alsaren.vCloud.Common.Terminal
         /// Appends one block and returns true once the stream reaches the server-reported size. A
         /// non-download reply throws, carrying the server's error description when one is present.
         /// </summary>
-        static bool HanderDownloadFileResult(DownloadStorageFileResult downloadFileResult,
+        static bool HandleDownloadFileResult(DownloadStorageFileResult downloadFileResult,
                                              Action<double> progress,
                                              Stream stream,
                                              Message result)

@@ -191,8 +191,8 @@ namespace Alsaren.vCloud.Common.Terminal
         {
             if (_features.ContainsKey(featureType))
             {
-                var ff = _features[featureType];
-                if (ff is T f)
+                var feature = _features[featureType];
+                if (feature is T f)
                 {
                     return f;
                 }
@@ -750,10 +750,10 @@ namespace Alsaren.vCloud.Common.Terminal
                 using (var req = MessagePool.GetMessage<FindTerminalByNameRequest>())
                 {
                     req.TerminalName = _terminalName;
-                    var respones = _leaf?.Send(req);
-                    if (respones != null)
+                    var response = _leaf?.Send(req);
+                    if (response != null)
                     {
-                        var ret = FindTerminalByNameResult.Convert(respones);
+                        var ret = FindTerminalByNameResult.Convert(response);
                         if (ret != null)
                         {
                             remark = ret.Termianl?.OrganizationName;
@@ -779,10 +779,10 @@ namespace Alsaren.vCloud.Common.Terminal
                 using (var req = MessagePool.GetMessage<GetShareReportImageByPatientIdRequest>())
                 {
                     req.PatientId = patientId;
-                    var respones = _leaf?.Send(req);
-                    if (respones != null)
+                    var response = _leaf?.Send(req);
+                    if (response != null)
                     {
-                        var ret = GetShareReportImageByPatientIdResult.Convert(respones);
+                        var ret = GetShareReportImageByPatientIdResult.Convert(response);
                         if (ret != null)
                         {
                             return ret.ReportImages.Select(v => v.GetBytes()).ToList();

@@ -116,7 +116,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 // AutoProcess says whether this class also starts the live client itself.
                 if (AutoProcess)
                 {
-                    HandleStatLiveNotification(startLiveNotification);
+                    HandleStartLiveNotification(startLiveNotification);
                 }
                 if (startLiveNotification.LiveProtocol == LiveProtocol.RTC)
                 {
@@ -230,7 +230,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         /// Applies a start notice only when screen or camera live is enabled; otherwise the notice
         /// is just logged and ignored.
         /// </summary>
-        private void HandleStatLiveNotification(StartLiveNotification startLiveNotification)
+        private void HandleStartLiveNotification(StartLiveNotification startLiveNotification)
         {
             //收到服务端下发的StartLiveNotification，开始推流或直播
 

@@ -21,7 +21,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         /// <summary>
         /// Push服务链接间隔
         /// </summary>
-        private readonly int _chechInterminal=4;
+        private readonly int _checkInterval=4;
         /// <summary>
         /// Stop sets this event so a pending wait ends at once; Start resets it.
         /// </summary>
@@ -107,7 +107,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
         private void ExecuteDoCheck()
         {
             if (_stopped) return;
-            var hasExcepiton = false;
+            var hasException = false;
             try
             {
                 using (var message = new LiveHeartRateRequest())
@@ -118,11 +118,11 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     // OK, counts as a failure.
                     var responseMsg = _clientLeaf?.Send(message, 5000);
                     if (responseMsg == null)
-                        hasExcepiton = true;
+                        hasException = true;
                     else if (responseMsg.Convert() != (ResultMessage) CCR.OK)
-                        hasExcepiton = true;
+                        hasException = true;
                     else
-                        hasExcepiton = false;
+                        hasException = false;
                 }
             }
             catch (ConnectionTimeoutException ex)
@@ -134,7 +134,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 }
                 else
                 {
-                    hasExcepiton = true;
+                    hasException = true;
                     _isConnectionTimeout = true;
                     Logger.WriteLineError($"Push ConnectionKeeper error,Exception  Timeout Connection 1,retry to send connection  url：{_liveServiceUrl},ex:{ex}");
                     // The retry starts a new task and returns straight away, so the reset of
@@ -145,7 +145,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             }
             catch (Exception exception)
             {
-                hasExcepiton = true;
+                hasException = true;
                 Logger.WriteLineError($"Push ConnectionKeeper error,ConnectedLeaf " +
                                       $"Online:{_connectedLeaf.Online}， url：{_liveServiceUrl}, {exception}");
             }
@@ -158,7 +158,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             {
                 // Offline is reported only when the heartbeat failed and the main connected leaf
                 // is down too. A heartbeat failure on its own only leads to another check.
-                if (hasExcepiton && !_connectedLeaf.Online)
+                if (hasException && !_connectedLeaf.Online)
                 {
                     if(_clientLeaf!=null&&_clientLeaf.Online)
                     {
@@ -167,7 +167,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     OnOfflined();
                 }
                 // At most 4 seconds between checks. Stop cuts the wait short.
-                _waitEvent.WaitOne(TimeSpan.FromSeconds(_chechInterminal));
+                _waitEvent.WaitOne(TimeSpan.FromSeconds(_checkInterval));
                 if (!_stopped)
                 {
                     DoCheck();

@@ -268,7 +268,7 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                     }
 
                     // 1. Get the storage info
-                    var storageInfo = GetRemdicalStorageInfo();
+                    var storageInfo = GetRemedicalStorageInfo();
 
                     //2. upload scan data and meta to storage
                     sd.Upload(storageInfo);
@@ -477,7 +477,7 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
         /// Fetched once and kept until dispose; when the request fails, null is returned and the
         /// next call asks again.
         /// </summary>
-        private StorageInfo GetRemdicalStorageInfo()
+        private StorageInfo GetRemedicalStorageInfo()
         {
             lock (_terminalStorageInfoLocker)
             {
@@ -518,16 +518,16 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
         {
             try
             {
-                string Authorization = string.Empty;
-                GetAuthorizationRequest getAuthorizationRequest = new GetAuthorizationRequest();
-                getAuthorizationRequest.FileName = fileName;
-                var httpResponse = GetAuthorizationResult.Convert(_leaf.Send(getAuthorizationRequest));
-                if (httpResponse != null)
+                string authorization = string.Empty;
+                GetAuthorizationRequest request = new GetAuthorizationRequest();
+                request.FileName = fileName;
+                var result = GetAuthorizationResult.Convert(_leaf.Send(request));
+                if (result != null)
                 {
-                    Authorization = httpResponse.Authorization;
+                    authorization = result.Authorization;
                 }
 
-                return Authorization;
+                return authorization;
             }
             catch (Exception)
             {

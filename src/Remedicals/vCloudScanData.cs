@@ -599,10 +599,10 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                         dataBuilder.AppendLine("Ectopic = " + ectopic);
                     }
 
-                    var graivda = patientOBInfo.Gravida;
-                    if (graivda != null)
+                    var gravida = patientOBInfo.Gravida;
+                    if (gravida != null)
                     {
-                        dataBuilder.AppendLine($"Gravida = {graivda}");
+                        dataBuilder.AppendLine($"Gravida = {gravida}");
                     }
 
                     var lmp = patientOBInfo.LMP;
@@ -651,10 +651,10 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                         dataBuilder.AppendLine("Ectopic = " + ectopic);
                     }
 
-                    var graivda = patientGYNInfo.Gravida;
-                    if (graivda != null)
+                    var gravida = patientGYNInfo.Gravida;
+                    if (gravida != null)
                     {
-                        dataBuilder.AppendLine($"Gravida = {graivda}");
+                        dataBuilder.AppendLine($"Gravida = {gravida}");
                     }
 
                     var lmp = patientGYNInfo.LMP;

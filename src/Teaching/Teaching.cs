@@ -116,10 +116,10 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                     HandleLogin(status, notification.AccountId, notification.AccountName);
                 }
             }
-            TeachingAccountReplacedNotification repaceNotification = TeachingAccountReplacedNotification.Convert(e);
+            TeachingAccountReplacedNotification replaceNotification = TeachingAccountReplacedNotification.Convert(e);
             // Another terminal took over the current student's account; only the state changes
             // here, and the student Id stays set.
-            if (repaceNotification != null && _currentStudentId == repaceNotification.AccountId)
+            if (replaceNotification != null && _currentStudentId == replaceNotification.AccountId)
             {
                 StudentState = StudentAccountState.Replaced;
             }
@@ -311,8 +311,8 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
             {
                 data.Status = UploadStatus.Uploading;
                 //获取stroage信息  此处执行多次无妨，因函数内部已经有缓存机制
-                StorageInfo storgeInfo = GetTeachingStorageInfo();
-                data.Upload(storgeInfo);
+                StorageInfo storageInfo = GetTeachingStorageInfo();
+                data.Upload(storageInfo);
                 data.Status = UploadStatus.Uploaded;
             }
             catch (Exception ex)
@@ -376,11 +376,11 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
         /// </summary>
         private void LoadScanDatas()
         {
-            string uploadnFolder = Path.Combine(vCloudTerminal.WorkingFolder, "RemoteExamination");
-            if (Directory.Exists(uploadnFolder))
+            string uploadFolder = Path.Combine(vCloudTerminal.WorkingFolder, "RemoteExamination");
+            if (Directory.Exists(uploadFolder))
             {
-                string[] studentIdfolder = Directory.GetDirectories(uploadnFolder);
-                foreach (string subfolder in studentIdfolder)
+                string[] subfolders = Directory.GetDirectories(uploadFolder);
+                foreach (string subfolder in subfolders)
                 {
                     string[] fileNames = Directory.GetFiles(subfolder, "*.tcd");
                     foreach (string fileName in fileNames)
@@ -448,12 +448,12 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                     OnScanDataChanged(new CaptureDataChangedArgs(realdata, ScanDataChangeType.Removed));
                 }
             }
-            TeachingCaptureData datatmp;
+            TeachingCaptureData deletedData;
             if (data.Status == UploadStatus.Deleted)
             {
-                if (_uploadingCaptureDatas.TryRemove(data.Id, out datatmp))
+                if (_uploadingCaptureDatas.TryRemove(data.Id, out deletedData))
                 {
-                    datatmp.StatusChanged -= OnCaptureDataStatusChanged;
+                    deletedData.StatusChanged -= OnCaptureDataStatusChanged;
                 }
             }
         }
@@ -519,15 +519,15 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
         {
             try
             {
-                string Authorization = string.Empty;
+                string authorization = string.Empty;
                 GetAuthorizationRequest request = new GetAuthorizationRequest();
                 request.FileName = fileName;
                 var result = GetAuthorizationResult.Convert(_leaf.Send(request));
                 if (result != null)
                 {
-                    Authorization = result.Authorization;
+                    authorization = result.Authorization;
                 }
-                return Authorization;
+                return authorization;
             }
             catch (Exception)
             {

@@ -105,14 +105,14 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
 
             // The returned token links the uploaded file to the teaching record added next; a
             // failed record request is not rolled back in storage.
-            string ImageFileToken = UploadHelper.UploadFile(storageInfo, VidFilePath,"",null,null,true);
+            string imageFileToken = UploadHelper.UploadFile(storageInfo, VidFilePath,"",null,null,true);
 
             using (AddTeachingRecordDatasRequest request = MessagePool.GetMessage<AddTeachingRecordDatasRequest>())
             {
                 request.StudentId = UserId;
                 request.DataType = VidType.Captured;
                 request.Application = _fileName;
-                request.ImageFileToken = ImageFileToken;
+                request.ImageFileToken = imageFileToken;
                 
                 AddTeachingRecordDataSuccess result = AddTeachingRecordDataSuccess.Convert(_leaf.Send(request));
                 if (result == null)

@@ -40,7 +40,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
 
         /// <summary>
         /// The finalizer runs on the finalizer thread, so it takes the same lock that
-        /// GetRemdicalStorageInfo uses before dropping the cached storage info.
+        /// GetRemedicalStorageInfo uses before dropping the cached storage info.
         /// </summary>
         ~RemedicalServiceTest()
         {
@@ -97,7 +97,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
             // because the file already exists.
             File.WriteAllText(filePath, "Just test for remedical storage!");
 
-            var objKey = UploadHelper.UploadFile(GetRemdicalStorageInfo(), filePath, "");
+            var objKey = UploadHelper.UploadFile(GetRemedicalStorageInfo(), filePath, "");
             if (string.IsNullOrEmpty(objKey))
             {
                 return VCloudSubItemTestStatus.Failed;
@@ -166,7 +166,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
         /// concurrent callers from fetching it twice. A null reply leaves the cache empty, so the
         /// next call asks again.
         /// </summary>
-        private StorageInfo GetRemdicalStorageInfo()
+        private StorageInfo GetRemedicalStorageInfo()
         {
             lock (_terminalStorageInfoLocker)
             {

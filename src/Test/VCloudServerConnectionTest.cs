@@ -18,7 +18,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
         private static readonly string vCloudServerConnectionTestError1 = "vCloudServerConnectionTestError1";
         private static readonly string vCloudServerConnectionTestError2 = "vCloudServerConnectionTestError2";
         private readonly Version _currentUsVersion;
-        private string _requriedUsVersion;
+        private string _requiredUsVersion;
 
         public ClientLeaf Leaf { get; private set; }
 
@@ -47,8 +47,8 @@ namespace Alsaren.vCloud.Common.Terminal.Test
             // A timeout here is reported as a version failure, not as TimeoutError.
             if (versionCheckResult != VCloudSubItemTestStatus.Successful)
             {
-                // _requriedUsVersion may still be empty when the version check timed out.
-                return new VCloudServiceTestResult(Id, VCloudTestItemStatus.TestFailed, vCloudServerConnectionTestError2, _requriedUsVersion);
+                // _requiredUsVersion may still be empty when the version check timed out.
+                return new VCloudServiceTestResult(Id, VCloudTestItemStatus.TestFailed, vCloudServerConnectionTestError2, _requiredUsVersion);
             }
 
             // OK
@@ -56,21 +56,21 @@ namespace Alsaren.vCloud.Common.Terminal.Test
         }
 
         /// <summary>
-        /// Check whether the current US version is the requried version.
+        /// Check whether the current US version is the required version.
         /// </summary>
         private VCloudSubItemTestStatus CheckCurrentUsMachineVersion()
         {
-            Version requriedUsVersion;
-            // When parsing fails, requriedUsVersion stays null. Comparing against null makes the
+            Version requiredUsVersion;
+            // When parsing fails, requiredUsVersion stays null. Comparing against null makes the
             // current version count as not older, so the check passes.
-            if (!Version.TryParse(_requriedUsVersion, out requriedUsVersion))
+            if (!Version.TryParse(_requiredUsVersion, out requiredUsVersion))
             {
                 Logger.WriteLineInfo("Can not parse required US software version");
             }
 
             // A null current version, which happens when the caller's string did not parse, is
             // less than any non-null required version and fails here.
-            if (_currentUsVersion < requriedUsVersion)
+            if (_currentUsVersion < requiredUsVersion)
             {
                 return VCloudSubItemTestStatus.Failed;
             }
@@ -81,7 +81,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
         {
             // The cleared value keeps a version from an earlier run from surviving a connection
             // failure.
-            _requriedUsVersion = string.Empty;
+            _requiredUsVersion = string.Empty;
 
             int vCloudPort = VCloudServiceTest.VCloudPort;
             string vCloudHost = VCloudServiceTest.VCloudHost;
@@ -111,10 +111,10 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                 {
                     return VCloudSubItemTestStatus.Failed;
                 }
-                _requriedUsVersion = testResult.RequriedUsVersion;
+                _requiredUsVersion = testResult.RequriedUsVersion;
             }
 
-            Logger.WriteLineInfo("vCloudServiceTest - Required US version is " + _requriedUsVersion);
+            Logger.WriteLineInfo("vCloudServiceTest - Required US version is " + _requiredUsVersion);
             return VCloudSubItemTestStatus.Successful;
         }
 

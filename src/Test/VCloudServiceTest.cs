@@ -19,7 +19,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
     public class VCloudServiceTest
     {
         private readonly VCloudServerConnectionTest _cloudServerConnectionTest;
-        private VCloudTestItem _currneTestItem;
+        private VCloudTestItem _currentTestItem;
 
         public event EventHandler<VCloudServiceTestResult> TestStatusChanged;
 
@@ -125,9 +125,9 @@ namespace Alsaren.vCloud.Common.Terminal.Test
             _cloudServerConnectionTest.Close();
             Logger.WriteLineInfo("vCloudServiceTest - Skip current vCloud server test item");
 
-            if (_currneTestItem != null)
+            if (_currentTestItem != null)
             {
-                _currneTestItem.Status = VCloudTestItemStatus.Skipped;
+                _currentTestItem.Status = VCloudTestItemStatus.Skipped;
             }
 
             RunTest(cancelTokenSource);
@@ -160,7 +160,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                 {
                     return;
                 }
-                _currneTestItem = item;
+                _currentTestItem = item;
                 OnTestStatusChanged(new VCloudServiceTestResult(item.Id, VCloudTestItemStatus.TestBeginned));
                 VCloudServiceTestResult result = item.Execute();
                 item.Status = result.Status;
