@@ -16,7 +16,7 @@ namespace Alsaren.vCloud.Common.Terminal
         /// <summary>
         /// The push port when the URL gives none.
         /// </summary>
-        private const int DefaultPushPort = 1935;
+        internal const int DefaultPushPort = 1935;
 
         public IAfterSales CreateAfterSalesFeature(string terminalId, ClientLeaf leaf)
         {

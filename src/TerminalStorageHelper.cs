@@ -257,8 +257,6 @@ namespace Alsaren.vCloud.Common.Terminal
                 Id = string.Empty,
                 MD5 = md5
             };
-            // Repeats the initialiser value with no effect.
-            currentUploadFileInfo.FileSize = fileSize;
             // Loops until the server returns a FileToken. The server's FilePosition drives
             // progress, so the server decides what to resend.
             while (fileSize > currentUploadFileInfo.FilePosition)
@@ -336,10 +334,6 @@ namespace Alsaren.vCloud.Common.Terminal
                     blockEndPosition = fileLastPosition;
                 }
             }
-            if (blockEndPosition == fileLastPosition)
-            {
-                blockEndPosition = fileLastPosition;
-            }
             // Inclusive bounds, so the byte count adds one; 0..4194303 gives 4194304.
             var blockSize = blockEndPosition - filePosition + 1;
 
@@ -367,12 +361,10 @@ namespace Alsaren.vCloud.Common.Terminal
                 CacheFileName = currentUploadFileInfo.CacheFileName
             };
 
-            var request = new UploadStoreFileRequest
+            return new UploadStoreFileRequest
             {
                 ClientUploadStorageFileInfoMessage = message
             };
-
-            return request;
         }
 
         /// <summary>

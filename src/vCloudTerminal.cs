@@ -148,7 +148,7 @@ namespace Alsaren.vCloud.Common.Terminal
             // directory.
             if (string.IsNullOrWhiteSpace(vCloudTerminalBuilder.AppPath))
             {
-                WorkingFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
+                WorkingFolder = AppDomain.CurrentDomain.BaseDirectory;
             }
             else
             {
@@ -158,7 +158,7 @@ namespace Alsaren.vCloud.Common.Terminal
 
             if (!string.IsNullOrEmpty(workingFolder))
             {
-                WorkingFolder = Path.Combine(workingFolder);
+                WorkingFolder = workingFolder;
             }
 
             if (!Directory.Exists(WorkingFolder))
@@ -211,7 +211,7 @@ namespace Alsaren.vCloud.Common.Terminal
             if (_leaf != null)
             {
                 _leaf.MessageArrived -= OnMessageArrived;
-                _leaf?.Close();
+                _leaf.Close();
             }
 
             _leaf = new ClientLeaf(new LeafIdContext(), LeafMode.Primary, new TcpCreator(_url), "Terminal connection:");
@@ -814,10 +814,7 @@ namespace Alsaren.vCloud.Common.Terminal
                         var result = GetDeviceLastLogTimeResult.Convert(ret);
                         if (result != null)
                         {
-                            var logTime = result.LastLogTime;
-                            var bootTime = result.LastTurnOnTime;
-                            var shutDownTime = result.LastTurnOffTime;
-                            return new DeviceLastLogTimeInfo(logTime, bootTime, shutDownTime);
+                            return new DeviceLastLogTimeInfo(result.LastLogTime, result.LastTurnOnTime, result.LastTurnOffTime);
                         }
                     }
                 }
@@ -841,13 +838,12 @@ namespace Alsaren.vCloud.Common.Terminal
                 // no request is sent.
                 for (var skipCount = 0; skipCount < logArray.Length; skipCount += 100)
                 {
-                    var tmp = new List<IDeviceLogInfo>();
                     // Each page takes the first pageSize entries and then skips skipCount of them.
                     // Both grow by 100 per pass, so with 250 logs the pages are [0..99],
                     // [100..199] and [200..249].
-                    tmp = logArray.Take(pageSize).Skip(skipCount).ToList();
+                    var page = logArray.Take(pageSize).Skip(skipCount).ToList();
                     pageSize += 100;
-                    list.Add(tmp);
+                    list.Add(page);
                 }
                 foreach (var logCollection in list)
                 {

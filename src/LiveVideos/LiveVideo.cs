@@ -269,14 +269,11 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                         config.ShouldPushData = true;
                         config.LiveServiceUrl = startLiveNotification.LiveServiceUrl;
                         config.AppId = startLiveNotification.AppId;
-                        var roomId = startLiveNotification.IntegerRoomId;
-                        var terminalId = startLiveNotification.TerminalId;
-                        var userSign = startLiveNotification.UserSign;
                         // The integer room id is cast to uint, so a negative id wraps to a large
                         // value.
-                        config.RoomId = (uint)roomId;
-                        config.TerminalId = terminalId;
-                        config.UserSign = userSign;
+                        config.RoomId = (uint)startLiveNotification.IntegerRoomId;
+                        config.TerminalId = startLiveNotification.TerminalId;
+                        config.UserSign = startLiveNotification.UserSign;
 
 
                         LiveClient.Start(startLiveNotification.LiveProtocol);
@@ -423,8 +420,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     isMute = true;
                 }
 
-                var mute = isMute;
-                config.IsMute = mute;
+                config.IsMute = isMute;
                 // Preview is shown only when camera and screen live are both on and the caller
                 // asked for it.
                 if (enableCameraLive && enableLiveVideo && showPreviewImage)
@@ -462,9 +458,9 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     }
                 }
 
-                if (_cameraMute != mute)
+                if (_cameraMute != isMute)
                 {
-                    _cameraMute = mute;
+                    _cameraMute = isMute;
                     _liveClient?.SetMute(_cameraMute);
                 }
 

@@ -53,11 +53,10 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
             var arr = liveServiceUrl.Split(':');
             var ip = arr[0];
             var port = Convert.ToInt32(arr[1]);
-            var tcpCreator = new TcpCreator(ip,port);
-            _tcpCreator = tcpCreator;
+            _tcpCreator = new TcpCreator(ip,port);
             // The leaf may come up offline. That is only logged here, and the first failed
             // heartbeat handles it.
-            _clientLeaf=new ClientLeaf(new LeafIdContext(),LeafMode.Client,tcpCreator, "Terminal.PushConnection:");
+            _clientLeaf=new ClientLeaf(new LeafIdContext(),LeafMode.Client,_tcpCreator, "Terminal.PushConnection:");
             if (!_clientLeaf.Online)
             {
                 Logger.WriteLineError("Push connectionKeeper  create leaf offline url:"+_liveServiceUrl);
@@ -81,7 +80,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                 _clientLeaf = new ClientLeaf(new LeafIdContext(), LeafMode.Client, _tcpCreator, "Terminal.PushConnection:");
             }
             Logger.WriteLineInfo("Push connection keeper is started url:"+_liveServiceUrl);
-            Task.Run((Action) DoCheck);
+            Task.Run(DoCheck);
         }
 
         /// <summary>
@@ -119,7 +118,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     var responseMsg = _clientLeaf?.Send(message, 5000);
                     if (responseMsg == null)
                         hasException = true;
-                    else if (responseMsg.Convert() != (ResultMessage) CCR.OK)
+                    else if (responseMsg.Convert() != CCR.OK)
                         hasException = true;
                     else
                         hasException = false;
@@ -177,7 +176,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
 
         private void DoCheck()
         {
-            Task.Run((Action) ExecuteDoCheck);
+            Task.Run(ExecuteDoCheck);
         }
 
         private void OnOfflined()

@@ -76,7 +76,7 @@ namespace Alsaren.vCloud.Common.Terminal.LiveVideos
                     var res = _clientLeaf?.Send(msg, 10000);
                     if (res != null)
                     {
-                        if (res.Convert() != (ResultMessage) CCR.OK)
+                        if (res.Convert() != CCR.OK)
                         {
                             Logger.WriteLineError("RequestRtcChatLive Fail");
                         }

@@ -488,15 +488,11 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                         var result = GetServiceStorageInfoResult.Convert(_leaf.Send(request));
                         if (result != null)
                         {
-                            var url = result.StorageServerUrl;
-                            var storageType = result.StorageType;
-                            var config = result.Config;
-
                             _terminalStorageInfo = new StorageInfo()
                             {
-                                Url = url,
-                                StorageType = storageType,
-                                Config = config
+                                Url = result.StorageServerUrl,
+                                StorageType = result.StorageType,
+                                Config = result.Config
                             };
 
                             // The node mapping is set up only when the storage info is first

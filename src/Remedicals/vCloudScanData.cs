@@ -207,14 +207,11 @@ namespace Alsaren.vCloud.Common.Terminal.Remedicals
                     animalDetail.Breed = PatientInfo.AnimalDetail.Breed;
                 }
 
-                var patientId = PatientInfo.PatientId;
-                var firstName = PatientInfo.FirstName;
-                var lastName = PatientInfo.LastName;
                 ret = IUS.Common.Network.Transfer.MessagePool.GetMessage<ReportPatientInfoMessage1>();
                 ret.Id = string.Empty;
-                ret.PatientId = patientId;
-                ret.FirstName = firstName;
-                ret.LastName = lastName;
+                ret.PatientId = PatientInfo.PatientId;
+                ret.FirstName = PatientInfo.FirstName;
+                ret.LastName = PatientInfo.LastName;
                 ret.Birthday = PatientInfo.Birthday;
                 ret.IsMale = PatientInfo.IsMale;
                 ret.Height = PatientInfo.Height;

@@ -498,15 +498,11 @@ namespace Alsaren.vCloud.Common.Terminal.Teaching
                         var result = GetServiceStorageInfoResult.Convert(_leaf.Send(request));
                         if (result != null)
                         {
-                            string storageServerUrl = result.StorageServerUrl;
-
-                            Protocol.Infrastructures.StorageType storageType = result.StorageType;
-                            string config = result.Config;
                             _terminalStorageInfo = new StorageInfo()
                             {
-                                Url = storageServerUrl,
-                                StorageType = storageType,
-                                Config = config
+                                Url = result.StorageServerUrl,
+                                StorageType = result.StorageType,
+                                Config = result.Config
                             };
                         }
                     }

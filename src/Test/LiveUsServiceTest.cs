@@ -106,7 +106,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                     int port = uri.Port;
                     if (port <= 0)
                     {
-                        port = 1935;
+                        port = DefaultCrossPlatformTerminal.DefaultPushPort;
                     }
                     return new VCloudServiceTestResult(this.Id, VCloudTestItemStatus.TestFailed, LiveUsServiceTestError3, port);
                 }
@@ -131,7 +131,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                         return VCloudSubItemTestStatus.Successful;
                     }
 
-                    var testPushLogPath = Path.Combine(new string[] { "D:\\vinnologs" });
+                    var testPushLogPath = "D:\\vinnologs";
 
                     var terminalName = this.VCloudServiceTest.TerminalName;
 
@@ -158,8 +158,7 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                         {
                             userSign = result.UserSign;
 
-                            var appId = result.AppId;
-                            pushConfiguration.AppId = appId;
+                            pushConfiguration.AppId = result.AppId;
 
                             var integerRoomId = result.IntegerRoomId;
 

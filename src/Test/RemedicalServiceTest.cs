@@ -177,15 +177,11 @@ namespace Alsaren.vCloud.Common.Terminal.Test
                         var result = GetServiceStorageInfoResult.Convert(VCloudServiceTest.GetvCloudLeaf().Send(msg));
                         if (result != null)
                         {
-                            var storageServer = result.StorageServerUrl;
-                            var storageType = result.StorageType;
-                            var config = result.Config;
-
                             _terminalStorageInfo = new StorageInfo()
                             {
-                                Url = storageServer,
-                                StorageType = storageType,
-                                Config = config
+                                Url = result.StorageServerUrl,
+                                StorageType = result.StorageType,
+                                Config = result.Config
                             };
 
                             // Node mapping is set up from the newly built info each time the cache

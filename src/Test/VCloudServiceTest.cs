@@ -68,11 +68,11 @@ namespace Alsaren.vCloud.Common.Terminal.Test
 
             if (!string.IsNullOrEmpty(workingFolder))
             {
-                WorkingFolder = Path.Combine(workingFolder);
+                WorkingFolder = workingFolder;
             }
             else
             {
-                WorkingFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory);
+                WorkingFolder = AppDomain.CurrentDomain.BaseDirectory;
             }
         }
 

@@ -78,10 +78,7 @@ namespace Alsaren.vCloud.Common.Terminal.Upgraders
 
                 if (result != null)
                 {
-                    var url = result.UpgradeUrl;
-                    var version = result.Version;
-                    var fileMD5 = result.FileMD5.GetBytes();
-                    return new PackageInfo(version, url, fileMD5);
+                    return new PackageInfo(result.Version, result.UpgradeUrl, result.FileMD5.GetBytes());
                 }
             }
             return null;
